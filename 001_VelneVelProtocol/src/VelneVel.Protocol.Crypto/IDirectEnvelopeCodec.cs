@@ -1,0 +1,7 @@
+namespace VelneVel.Protocol.Crypto;
+
+public enum EnvelopeEncoding
+{
+	Json,
+	Binary,
+}

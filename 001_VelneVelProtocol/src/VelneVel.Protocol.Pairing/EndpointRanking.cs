@@ -1,0 +1,7 @@
+namespace VelneVel.Protocol.Pairing;
+
+public enum EndpointKind
+{
+	Lan,
+	Public,
+}

@@ -1,0 +1,3 @@
+namespace VelneVel.Tray.Core;
+
+public sealed record FolderChoice(string Label, string Path, bool Exists, bool CheckedByDefault);

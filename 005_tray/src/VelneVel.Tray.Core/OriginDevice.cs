@@ -1,0 +1,3 @@
+namespace VelneVel.Tray.Core;
+
+public sealed record OriginDevice(string DeviceID, string DisplayName, string Platform, DateTimeOffset PairedAt);

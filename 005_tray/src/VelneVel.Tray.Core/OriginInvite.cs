@@ -1,0 +1,3 @@
+namespace VelneVel.Tray.Core;
+
+public sealed record OriginInvite(string InviteID, string QrText, DateTimeOffset ExpiresAt);
