@@ -29,7 +29,7 @@ public static class V3UploadRules
 
         if (!IsValidContentHash(r.ContentHash))
         {
-            throw new V3Error(V3ErrorCode.Conflict, Reason: "hashMalformed");
+            throw new V3Error(V3ErrorCode.Conflict, detail: "hashMalformed");
         }
     }
 
@@ -45,7 +45,7 @@ public static class V3UploadRules
         {
             if (r.Offset != 0)
             {
-                throw new V3Error(V3ErrorCode.Conflict, Reason: "restartOffset");
+                throw new V3Error(V3ErrorCode.Conflict, detail: "restartOffset");
             }
 
             return V3ChunkAction.Restart;
