@@ -372,9 +372,9 @@ internal sealed class WelcomeForm : Form
         {
             pairQr.Payload = view.QrText;
             status.Text = view.Message;
-            status.ForeColor = view.Phase == PairingPhase.Paired ? Theme.Ok
-                : view.Phase == PairingPhase.Welcome ? Theme.Muted : Theme.Warning;
-            if (view.Phase == PairingPhase.Paired) _timer.Stop();
+            status.ForeColor = view.Phase == PairingPhase.Connected ? Theme.Ok
+                : view.Phase == PairingPhase.Waiting ? Theme.Muted : Theme.Warning;
+            if (view.Phase == PairingPhase.Connected) _timer.Stop();
         }
 
         var retry = Theme.Secondary(Strings.PairingNew);

@@ -105,6 +105,73 @@ public sealed class RelayCredentialManager : IDisposable
 
     public enum Maintenance { UpToDate, Enrolled, Renewed, WaitingForEnrollment, BackingOff, Failed }
 
+    /// <summary>Mints the first bridge token with the enrollment token, then renews it
+    /// with itself once past half its life; a failure backs off.</summary>
+    public async Task<Maintenance> MaintainBridgeTokenAsync(CancellationToken cancellationToken = default)
+    {
+        await _operation.WaitAsync(cancellationToken);
+        try
+        {
+            var now = _clock();
+            lock (_lock)
+                if (_nextAttemptAt is { } next && now < next) return Maintenance.BackingOff;
+            var tunnel = ReadFirstLine(TunnelIDFile);
+            if (tunnel is null) return Maintenance.WaitingForEnrollment;
+            var bridge = ReadSecret(BridgeTokenFile);
+            if (bridge is not null && RelayTokenClaims.Parse(bridge) is { } claims && !claims.NeedsRefresh(now))
+                return Maintenance.UpToDate;
+            var credential = bridge ?? ReadSecret(EnrollTokenFile);
+            if (credential is null) return Maintenance.WaitingForEnrollment;
+            RelayMintedToken minted;
+            try
+            {
+                minted = await _client.MintAsync(tunnel, "bridge", RelayTokenTtlSeconds, credential, cancellationToken);
+            }
+            catch (Exception e) when (e is RelayWorkerException or HttpRequestException or TaskCanceledException
+                && !cancellationToken.IsCancellationRequested)
+            {
+                return Failed("relay bridge token request failed: " + e.Message, now);
+            }
+            Store(minted);
+            if (bridge is null) File.Delete(_state.File(EnrollTokenFile));
+            lock (_lock) _cachedRelayToken = null;
+            Succeeded();
+            _log?.Invoke(bridge is null ? "relay: bridge token minted" : "relay: bridge token renewed");
+            BridgeTokenChanged?.Invoke();
+            return bridge is null ? Maintenance.Enrolled : Maintenance.Renewed;
+        }
+        finally
+        {
+            _operation.Release();
+        }
+    }
+
+    /// <summary>A phone-scope token minted with the bridge token, reused until half its life.</summary>
+    public async Task<RelayPhoneCredentials> PhoneCredentialsAsync(CancellationToken cancellationToken = default)
+    {
+        if (Fresh() is { } cached) return Phone(cached);
+        await _operation.WaitAsync(cancellationToken);
+        try
+        {
+            if (Fresh() is { } again) return Phone(again);
+            var tunnel = ReadFirstLine(TunnelIDFile);
+            var bridge = ReadSecret(BridgeTokenFile);
+            if (tunnel is null || bridge is null) throw new InvalidOperationException("relay has no bridge token yet");
+            var now = _clock();
+            var minted = await _client.MintAsync(tunnel, "phone", null, bridge, cancellationToken);
+            lock (_lock)
+            {
+                _cachedRelayToken = minted;
+                _cachedRelayIssuedAt = minted.IssuedAt ?? now.ToUnixTimeSeconds();
+            }
+            return Phone(minted);
+        }
+        finally
+        {
+            _operation.Release();
+        }
+    }
+
     public string? CurrentBridgeToken() => ReadSecret(BridgeTokenFile);
     public long? BridgeTokenExpiresAt => CurrentBridgeToken() is { } t ? RelayTokenClaims.Parse(t)?.ExpiresAt : null;
 

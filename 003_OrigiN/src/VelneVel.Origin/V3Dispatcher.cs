@@ -14,11 +14,11 @@ public sealed class V3Dispatcher {
   public byte[] Respond(V3Route route, byte[] body, string deviceID = "", bool diskLow = false) {
     try {
       if (diskLow && !V3Routes.IsRead(route))
-        throw new V3Error(V3ErrorCode.InsufficientStorage);
+        throw new V3Error(V3ErrorCode.DiskLow);
       return Route(route, body, deviceID);
     }
     catch (V3Error e) { return V3Response.Error(e); }
-    catch (Exception e) { return V3Response.Error(OriginWriter.IsInUse(e) ? OriginWriter.InUse() : new V3Error(V3ErrorCode.Internal)); }
+    catch (Exception e) { return V3Response.Error(OriginWriter.IsInUse(e) ? OriginWriter.InUse() : new V3Error(V3ErrorCode.InternalError)); }
   }
 
   byte[] Route(V3Route route, byte[] body, string deviceID) {
@@ -27,12 +27,12 @@ public sealed class V3Dispatcher {
       case V3Route.Hello:
         V3RequestRules.CheckHello(V3Protocol.DecodeRequest(body, V3HelloRequest.FromJson));
         return V3Response.Result(itemIndex.Hello().ToJson());
-      case V3Route.Items: {
+      case V3Route.List: {
         var r = V3Protocol.DecodeRequest(body, V3ListRequest.FromJson);
         V3RequestRules.Check(r, limits);
         return V3Response.Result(itemIndex.List(r, limits.ResponsePlaintextMaxBytes).ToJson());
       }
-      case V3Route.ItemsByID: {
+      case V3Route.Items: {
         var r = V3Protocol.DecodeRequest(body, V3ItemsRequest.FromJson);
         V3RequestRules.Check(r, limits);
         return V3Response.Result(itemIndex.Items(r, limits.ResponsePlaintextMaxBytes).ToJson());
@@ -52,7 +52,7 @@ public sealed class V3Dispatcher {
         V3RequestRules.Check(r, limits);
         return V3Response.Result(itemIndex.Search(r, limits.ResponsePlaintextMaxBytes).ToJson());
       }
-      case V3Route.UploadCreate: {
+      case V3Route.Create: {
         var r = V3Protocol.DecodeRequest(body, V3CreateRequest.FromJson);
         V3RequestRules.Check(r, limits);
         return V3Response.Result(originWriter.Create(r).ToJson());

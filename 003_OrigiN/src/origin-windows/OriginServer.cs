@@ -120,14 +120,14 @@ public sealed class OriginServer : IAsyncDisposable
         if (IPAddress.IsLoopback(_options.Bind))
         {
             var host = _options.Bind.Equals(IPAddress.IPv6Loopback) ? "[::1]" : "127.0.0.1";
-            endpoints = [new(EndpointKind.Local, $"https://{host}:{Port}")];
+            endpoints = [new(EndpointKind.Lan, $"https://{host}:{Port}")];
         }
         else endpoints = PairingCoordinator.LanEndpoints(Port);
         endpoints.AddRange(_options.PublicEndpoints.Select(u => new PairingEndpoint(EndpointKind.Public, u)));
         var mapped = _upnp?.PublicEndpoint;
         if (mapped is not null && endpoints.All(e => e.Url != mapped))
             endpoints.Add(new PairingEndpoint(EndpointKind.Public, mapped));
-        if (endpoints.Count == 0) endpoints.Add(new PairingEndpoint(EndpointKind.Local, $"https://127.0.0.1:{Port}"));
+        if (endpoints.Count == 0) endpoints.Add(new PairingEndpoint(EndpointKind.Lan, $"https://127.0.0.1:{Port}"));
         return endpoints;
     }
 
@@ -348,7 +348,7 @@ public sealed class OriginServer : IAsyncDisposable
             var encoding = EnvelopeEncodings.FromContentType(request.Header("content-type")).GetValueOrDefault();
             var message = DirectTransportCrypto.Decode(request.Body, encoding);
             return DirectTransportCrypto.Open(message, Identity.AgreementPrivateKey, device.SessionID,
-                senderDeviceID: device.DeviceID, recipientDeviceID: Identity.DeviceID,
+                expectedSender: device.DeviceID, expectedRecipient: Identity.DeviceID,
                 new MessageContext(request.Method, request.RawTarget, "application/octet-stream", t.Sequence));
         }
         catch (Exception e) when (e is DirectTransportException or System.Security.Cryptography.CryptographicException or FormatException)
@@ -375,7 +375,7 @@ public sealed class OriginServer : IAsyncDisposable
         if (Session(request) is not { } device || request.Transport() is not { } t)
             return new Response(400, GenericErrorBody(400), "application/json");
         var message = DirectTransportCrypto.Seal(response.Body, device.SessionID, sender: Identity.DeviceID,
-            recipientDeviceID: device.DeviceID, responseKey: device.ResponseKey,
+            recipient: device.DeviceID, recipientPublicKey: device.ResponseKey,
             new MessageContext(request.Method, request.RawTarget, response.ContentType, t.Sequence));
         if (request.RequestsEnvelopeV2)
         {
@@ -533,10 +533,10 @@ public sealed class OriginServer : IAsyncDisposable
         }
         catch (V3Error e) { return e.Code switch
         {
-            V3ErrorCode.ItemUnknown or V3ErrorCode.ParentUnknown => Response.Plain(404, "item not found\n"),
-            V3ErrorCode.AlreadyExists => Response.Plain(409, "item already exists\n"),
-            V3ErrorCode.InsufficientStorage => Response.Plain(507, "disk space is low\n"),
-            V3ErrorCode.Unavailable or V3ErrorCode.RetryLater => Response.Plain(503, "index unavailable\n"),
+            V3ErrorCode.NotFound => Response.Plain(404, "item not found\n"),
+            V3ErrorCode.NameExists => Response.Plain(409, "item already exists\n"),
+            V3ErrorCode.DiskLow => Response.Plain(507, "disk space is low\n"),
+            V3ErrorCode.RootUnavailable => Response.Plain(503, "index unavailable\n"),
             _ => Response.Plain(400, "request refused by the index\n"),
         }; }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

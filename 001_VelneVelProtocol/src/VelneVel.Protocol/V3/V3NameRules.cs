@@ -36,6 +36,6 @@ public sealed record V3NameRules
             V3Normalization.Nfd => name.Normalize(NormalizationForm.FormD),
             _ => name,
         };
-        return CaseSensitive ? n : n.ToUpperInvariant();
+        return CaseSensitive ? n : n.ToLowerInvariant();
     }
 }

@@ -52,7 +52,7 @@ public sealed class OriginWriter {
                 if (!IsRealFolder(parentPath, parentRoot))
                     throw V3Error.NotFound(request.ParentID);
                 if (Exists(targetPath))
-                    throw new V3Error(V3ErrorCode.itemAlreadyExists);
+                    throw new V3Error(V3ErrorCode.NameExists);
                 _index.CheckNewChild(request.ParentID, request.Name, request.Kind);
                 if (staged is not null)
                     RenameExclusively(staged, targetPath);
@@ -75,13 +75,13 @@ public sealed class OriginWriter {
     /// parent folder, then collision.</summary>
     private (string path, string root, string via) CheckedTarget(string parentID, string name, V3ItemKind kind) {
         var (parent, parentPath, parentRoot) = _index.Locate(parentID);
-        if (parent.Kind == V3ItemKind.File) throw new V3Error(V3ErrorCode.parentNotDirectory, parentID);
+        if (parent.Kind == V3ItemKind.File) throw new V3Error(V3ErrorCode.NotAFolder, parentID);
         if (name.Length == 0) throw V3Error.NameInvalid(V3NameProblem.Empty);
-        if (name is "." or "..") throw V3Error.NameInvalid(V3NameProblem.Dot);
-        if (name.Contains('/') || name.Contains('\0') || name.Contains('\\')) throw V3Error.NameInvalid(V3NameProblem.Separator);
+        if (name is "." or "..") throw V3Error.NameInvalid(V3NameProblem.DotName);
+        if (name.Contains('/') || name.Contains('\0') || name.Contains('\\')) throw V3Error.NameInvalid(V3NameProblem.ForbiddenCharacter);
         _index.CheckNewChild(parentID, name, kind);
         if (!IsRealFolder(parentPath, parentRoot)) throw V3Error.NotFound(parentID);
-        if (Exists(Path.Combine(parentPath, name))) throw new V3Error(V3ErrorCode.itemAlreadyExists);
+        if (Exists(Path.Combine(parentPath, name))) throw new V3Error(V3ErrorCode.NameExists);
         return (parentPath, parentRoot, parent.RootID);
     }
 
@@ -122,11 +122,11 @@ public sealed class OriginWriter {
             var stagingPath = StagingPath(request.UploadID);
             var existing = File.Exists(stagingPath) ? new FileInfo(stagingPath).Length : 0L;
             switch (V3UploadRules.Decide(request, existing, session.Size)) {
-                case V3ChunkAction.IdempotentReplay:
+                case V3ChunkAction.SkipAlreadyReceived:
                     return new V3UploadChunkResponse(V3UploadChunkStatus.AlreadyReceived, existing, session.Size);
-                case V3ChunkAction.Conflict:
+                case V3ChunkAction.SkipOffsetMismatch:
                     return new V3UploadChunkResponse(V3UploadChunkStatus.OffsetMismatch, existing, session.Size);
-                case V3ChunkAction.RestartFromZero:
+                case V3ChunkAction.Restart:
                     File.Delete(stagingPath);
                     existing = 0;
                     break;
@@ -151,10 +151,10 @@ public sealed class OriginWriter {
             var stagingPath = StagingPath(request.UploadID);
             if (session.Size == 0 && !File.Exists(stagingPath)) File.WriteAllBytes(stagingPath, []);
             var stagedSize = File.Exists(stagingPath) ? new FileInfo(stagingPath).Length : -1L;
-            if (stagedSize != session.Size) throw new V3Error(V3ErrorCode.invalidRequest, detail: "uploadIncomplete");
+            if (stagedSize != session.Size) throw new V3Error(V3ErrorCode.Conflict, detail: "uploadIncomplete");
             if (Sha256Hex(stagingPath) != request.ContentHash.ToLowerInvariant()) {
                 Discard(request.UploadID);
-                throw new V3Error(V3ErrorCode.invalidRequest, detail: "hashMismatch");
+                throw new V3Error(V3ErrorCode.Conflict, detail: "hashMismatch");
             }
             try {
                 var effect = session.ReplacingItemID is { } replacementID
@@ -165,9 +165,9 @@ public sealed class OriginWriter {
             } catch (Exception e) when (IsInUse(e)) {
                 // A busy target keeps the upload so the commit can be retried.
                 throw InUse();
-            } catch (V3Error e) when (e.Code is not V3ErrorCode.conflict
-                                            and not V3ErrorCode.noSpace
-                                            and not V3ErrorCode.inUse) {
+            } catch (V3Error e) when (e.Code is not V3ErrorCode.Conflict
+                                            and not V3ErrorCode.DiskLow
+                                            and not V3ErrorCode.RootUnavailable) {
                 Discard(request.UploadID);
                 throw;
             }
@@ -204,7 +204,7 @@ public sealed class OriginWriter {
     private (V3ItemRecord record, string originPath, string rootPath) ReplaceTarget(string itemID) {
         var (record, originPath, rootPath) = _index.Locate(itemID);
         if (record.Kind != V3ItemKind.File)
-            throw new V3Error(V3ErrorCode.invalidRequest, itemID, "contentsNotAllowed");
+            throw new V3Error(V3ErrorCode.Conflict, itemID, "contentsNotAllowed");
         if (!IsContained(originPath, rootPath) || !File.Exists(originPath)) throw V3Error.NotFound(itemID);
         return (record, originPath, rootPath);
     }
@@ -224,7 +224,7 @@ public sealed class OriginWriter {
         var now = new DateTimeOffset(new FileInfo(originPath).LastWriteTimeUtc, TimeSpan.Zero);
         var conflict = V3UploadRules.ReplaceConflict(session.BaseContentHash, stamp?.Size ?? -1, now,
             () => Sha256Hex(originPath));
-        if (conflict is not null) throw new V3Error(V3ErrorCode.invalidRequest, itemID, conflict);
+        if (conflict is not null) throw new V3Error(V3ErrorCode.Conflict, itemID, conflict);
 
         // The temporary sits beside the target so the final replacement never
         // crosses filesystems.
@@ -236,7 +236,7 @@ public sealed class OriginWriter {
                 if (!IsContained(originPath, rootPath)) throw V3Error.NotFound(itemID);
                 var expectedStamp = session.BaseContentHash;
                 if (expectedStamp is not null && Stamp(originPath) != stamp) {
-                    throw new V3Error(V3ErrorCode.invalidRequest, itemID,
+                    throw new V3Error(V3ErrorCode.Conflict, itemID,
                         expectedStamp.StartsWith("weak-v1:", StringComparison.Ordinal)
                             ? "metadataChanged"
                             : "contentChanged");
@@ -250,13 +250,13 @@ public sealed class OriginWriter {
     }
 
     private UploadSession LoadSession(string uploadID, string deviceID) {
-        if (!V3Routes.IsValidUploadID(uploadID)) throw new V3Error(V3ErrorCode.notFound);
+        if (!V3Routes.IsValidUploadID(uploadID)) throw new V3Error(V3ErrorCode.NotFound);
         try {
             var session = UploadSession.FromJson(JsonRead.Object(JsonRead.Parse(File.ReadAllBytes(SidecarPath(uploadID)))));
-            if (session.DeviceID != deviceID) throw new V3Error(V3ErrorCode.notFound);
+            if (session.DeviceID != deviceID) throw new V3Error(V3ErrorCode.NotFound);
             return session;
         } catch (Exception e) when (e is IOException or JsonException or JsonShapeException) {
-            throw new V3Error(V3ErrorCode.notFound);
+            throw new V3Error(V3ErrorCode.NotFound);
         }
     }
 
@@ -286,7 +286,7 @@ public sealed class OriginWriter {
         // reserve; an unknown free-space figure admits the write.
         if (additionalBytes > 0 && _disk.FreeBytes(_uploads) is { } free
             && free - FreeSpaceReserveBytes < additionalBytes)
-            throw new V3Error(V3ErrorCode.noSpace);
+            throw new V3Error(V3ErrorCode.DiskLow);
     }
 
     // ---------- Move / Delete ----------
@@ -296,10 +296,10 @@ public sealed class OriginWriter {
     /// through a temporary name.</summary>
     public (String Name, V3MutationEffect? Effect) Move(string itemID, string parentID, string name) {
         var (record, path, root) = _index.Locate(itemID);
-        var previousParentID = record.ParentID ?? throw new V3Error(V3ErrorCode.invalidRequest, itemID, "rootItem");
+        var previousParentID = record.ParentID ?? throw new V3Error(V3ErrorCode.Conflict, itemID, "rootItem");
         var (parent, parentPath, parentRoot) = _index.Locate(parentID);
-        if (parent.Kind == V3ItemKind.File) throw new V3Error(V3ErrorCode.parentNotDirectory, parentID);
-        if (name.Contains('/') || name.Contains('\\') || name.Contains('\0')) throw V3Error.NameInvalid(V3NameProblem.Separator);
+        if (parent.Kind == V3ItemKind.File) throw new V3Error(V3ErrorCode.NotAFolder, parentID);
+        if (name.Contains('/') || name.Contains('\\') || name.Contains('\0')) throw V3Error.NameInvalid(V3NameProblem.ForbiddenCharacter);
         _index.CheckMove(itemID, parentID, name);
         if (!IsContained(path, root)) throw V3Error.NotFound(itemID);
         if (!IsRealFolder(parentPath, parentRoot)) throw V3Error.NotFound(parentID);
@@ -320,7 +320,7 @@ public sealed class OriginWriter {
                 // at the target path, so it skips the collision probe.
                 var caseOnly = previousParentID == parentID
                                && string.Equals(record.Name, name, StringComparison.OrdinalIgnoreCase);
-                if (!caseOnly && Exists(targetPath)) throw new V3Error(V3ErrorCode.itemAlreadyExists);
+                if (!caseOnly && Exists(targetPath)) throw new V3Error(V3ErrorCode.NameExists);
                 Rename(path, targetPath, record.Kind, caseOnly);
                 try {
                     return mutation.Moved(itemID, parentID, name);
@@ -338,7 +338,7 @@ public sealed class OriginWriter {
     /// when its path is gone. Root items cannot be deleted.</summary>
     public (string Outcome, V3MutationEffect? Effect) Delete(string itemID) {
         var (record, path, root) = _index.Locate(itemID);
-        if (record.ParentID is null) throw new V3Error(V3ErrorCode.invalidRequest, itemID, "rootItem");
+        if (record.ParentID is null) throw new V3Error(V3ErrorCode.Conflict, itemID, "rootItem");
         // The item's path may legitimately vanish between locate and detach
         // (concurrent delete); only an in-place item outside containment is a
         // failed recheck.
@@ -356,7 +356,7 @@ public sealed class OriginWriter {
             || win32 is >= 1175 and <= 1177;   // ERROR_UNABLE_TO_REMOVE_REPLACED, ERROR_UNABLE_TO_MOVE_REPLACEMENT(_2)
     }
 
-    public static V3Error InUse() => new(V3ErrorCode.inUse, retryAfter: InUseRetryAfterSeconds);
+    public static V3Error InUse() => new(V3ErrorCode.RootUnavailable, retryAfter: InUseRetryAfterSeconds);
 
     private static T InUseIsRetryable<T>(Func<T> body) {
         try {
@@ -376,7 +376,7 @@ public sealed class OriginWriter {
             write(temporary);
         } catch (Exception e) when (e is IOException or UnauthorizedAccessException) {
             File.Delete(temporary); // failed transfer removes the temporary
-            throw new V3Error(V3ErrorCode.inUse);
+            throw new V3Error(V3ErrorCode.RootUnavailable);
         }
         return temporary;
     }
@@ -386,7 +386,7 @@ public sealed class OriginWriter {
         try {
             File.Move(temporary, targetPath);
         } catch (IOException) when (Exists(targetPath)) {
-            throw new V3Error(V3ErrorCode.itemAlreadyExists);
+            throw new V3Error(V3ErrorCode.NameExists);
         }
     }
 

@@ -257,7 +257,7 @@ public sealed partial class ItemIndex : IDisposable
     {
         var row = RowByItemId(c, tx, itemId)
                   ?? throw V3Error.NotFound(itemId);
-        if (row.Kind == V3ItemKind.File) throw new V3Error(V3ErrorCode.NotFolder, itemId);
+        if (row.Kind == V3ItemKind.File) throw new V3Error(V3ErrorCode.NotAFolder, itemId);
         return row;
     }
 
@@ -336,7 +336,7 @@ public sealed partial class ItemIndex : IDisposable
             RootItemID = RootRow(c, tx, r.RootId).ItemID,
             DisplayName = r.DisplayName,
             NameRules = Options.NameRules,
-            DeleteDisposition = V3DeleteDisposition.ReversibleVersioned,
+            DeleteDisposition = V3DeleteDisposition.OriginTrash,
         }).ToList(),
         RootsVersion = s.RootsVersion,
         Index = Status(c, tx),
@@ -352,7 +352,7 @@ public sealed partial class ItemIndex : IDisposable
     {
         var items = (long)Scalar(c, tx, "SELECT COUNT(*) FROM items")!;
         var included = (long)Scalar(c, tx, "SELECT COUNT(*) FROM items WHERE kind != 2")!;
-        return new V3IndexStatus(InitialScanDone ? V3IndexState.Ready : V3IndexState.Discovering,
+        return new V3IndexStatus(InitialScanDone ? V3IndexState.Ready : V3IndexState.Crawling,
             items, InitialScanDone ? included : 0);
     }
 
@@ -608,7 +608,7 @@ public sealed partial class ItemIndex : IDisposable
         {
             var row = RowByItemId(c, tx, itemID) ?? throw V3Error.NotFound(itemID);
             var root = _roots.FirstOrDefault(r => r.RootId == row.RootID);
-            if (root.Path is null) throw new V3Error(V3ErrorCode.Protocol, itemID);
+            if (root.Path is null) throw new V3Error(V3ErrorCode.RootUnavailable, itemID);
 
             // Walk the parent links up to the root row, collecting names on the way.
             var components = new List<string>();
@@ -617,10 +617,10 @@ public sealed partial class ItemIndex : IDisposable
                 components.Add(cur.Name);
                 // A parent that isn't in the table is index corruption, not a not-found.
                 cur = RowByRowId(c, tx, parentRowId)
-                      ?? throw new V3Error(V3ErrorCode.IndexAnchorInvalid, itemID);
+                      ?? throw new V3Error(V3ErrorCode.InternalError, itemID);
                 // A parent_rowid cycle can't come from this writer — it is a durable corruption.
                 if (components.Count > 4096)
-                    throw new V3Error(V3ErrorCode.IndexAnchorInvalid, itemID);
+                    throw new V3Error(V3ErrorCode.InternalError, itemID);
             }
 
             components.Reverse();
@@ -836,7 +836,7 @@ public sealed partial class ItemIndex : IDisposable
         if (Rows(c, tx, "WHERE parent_rowid = $1 AND (sort_key = $2 OR sort_key = $3)",
                 parent.RowID, keys[0], keys[1])
             .Any(r => r.RowID != excluding && Options.NameRules.SameName(r.Name, name)))
-            throw new V3Error(V3ErrorCode.NameCollision);
+            throw new V3Error(V3ErrorCode.NameExists);
     }
 
     private (ItemRow Item, ItemRow Parent) ValidateMove(SqliteConnection c, SqliteTransaction? tx,
@@ -844,15 +844,15 @@ public sealed partial class ItemIndex : IDisposable
     {
         var item = RowByItemId(c, tx, itemId) ?? throw V3Error.NotFound(itemId);
         if (item.ParentRowID is null)
-            throw new V3Error(V3ErrorCode.NotAllowed, itemId, "rootItem");
+            throw new V3Error(V3ErrorCode.Conflict, itemId, "rootItem");
         var parent = FolderRow(c, tx, parentId);
         if (parent.RootID != item.RootID)
-            throw new V3Error(V3ErrorCode.NotAllowed, itemId, "crossRoot");
+            throw new V3Error(V3ErrorCode.Conflict, itemId, "crossRoot");
 
         // The new parent may not be the item itself or lie below it.
         for (long? cur = parent.RowID; cur is { } rowId; cur = RowByRowId(c, tx, rowId)?.ParentRowID)
             if (rowId == item.RowID)
-                throw new V3Error(V3ErrorCode.NotAllowed, itemId, "cycle");
+                throw new V3Error(V3ErrorCode.Conflict, itemId, "cycle");
 
         CheckName(c, tx, parent, name, item.Kind, item.RowID);
         return (item, parent);
@@ -944,7 +944,7 @@ public sealed partial class ItemIndex : IDisposable
         {
             var row = RowByItemId(c, tx, itemId) ?? throw V3Error.NotFound(itemId);
             if (row.Kind != V3ItemKind.File || row.ParentRowID is not { } parentRowId)
-                throw new V3Error(V3ErrorCode.NotAllowed, itemId, "contentsNotAllowed");
+                throw new V3Error(V3ErrorCode.Conflict, itemId, "contentsNotAllowed");
             if (disk.FileKey is not null)
                 Exec(c, tx,
                     "UPDATE items SET file_key = NULL WHERE root_id = $1 AND file_key = $2 AND rowid != $3",
@@ -981,7 +981,7 @@ public sealed partial class ItemIndex : IDisposable
         {
             var row = RowByItemId(c, tx, itemId) ?? throw V3Error.NotFound(itemId);
             if (row.ParentRowID is not { } parentRowId)
-                throw new V3Error(V3ErrorCode.NotAllowed, itemId, "rootItem");
+                throw new V3Error(V3ErrorCode.Conflict, itemId, "rootItem");
             Exec(c, tx,
                 """
                 WITH RECURSIVE subtree(id) AS (SELECT $1 UNION ALL SELECT items.rowid FROM items JOIN subtree ON items.parent_rowid = subtree.id)
@@ -994,12 +994,12 @@ public sealed partial class ItemIndex : IDisposable
     private static long ParentRowIdOf(SqliteConnection c, SqliteTransaction? tx, string itemId)
     {
         var row = RowByItemId(c, tx, itemId) ?? throw V3Error.NotFound(itemId);
-        return row.ParentRowID ?? throw new V3Error(V3ErrorCode.NotAllowed, itemId,
+        return row.ParentRowID ?? throw new V3Error(V3ErrorCode.Conflict, itemId,
             row.Kind == V3ItemKind.File ? "contentsNotAllowed" : "rootItem");
     }
 
     public string RootPath(string rootID) =>
-        _roots.FirstOrDefault(r => r.RootId == rootID).Path ?? throw new V3Error(V3ErrorCode.Protocol);
+        _roots.FirstOrDefault(r => r.RootId == rootID).Path ?? throw new V3Error(V3ErrorCode.RootUnavailable);
 
     private sealed record Written(V3ChangeOp Op, string ItemID, long? RowID, long ParentRowID,
         long? PreviousParentRowID);

@@ -330,10 +330,10 @@ public sealed class RelayBridge : IAsyncDisposable
             JObject? fields;
             try
             {
-                value = JsonReader.Parse(frame.Payload).Asμ<JObject>()?.AsObject();
+                value = JsonReader.Parse(frame.Payload).As<JObject>()?.AsObject();
                 method = value?.GetValueOrDefault("method")?.AsString();
                 target = value?.GetValueOrDefault("target")?.AsString();
-                fields = value?.GetValueOrDefault("headers")?.Asμ<JObject>();
+                fields = value?.GetValueOrDefault("headers")?.As<JObject>();
                 if (fields is null) throw new FormatException("missing headers");
             }
             catch
@@ -375,7 +375,7 @@ public sealed class RelayBridge : IAsyncDisposable
                 { _ = SendErrorAsync(frame.StreamID, "remote_stream_exhausted", cancellationToken); return; }
             }
             window = new JObject().Add("streamWindow", RelayLimits.InitialStreamCredit).Add("connectionWindow", RelayLimits.InitialStreamCredit);
-            await SendAsync(new RelayFrame(RelayFrameType.RequestWindow, 0, 0, JsonWriter.Write(window)), cancellationToken);
+            await SendAsync(RelayFrame.Window(frame.StreamID, (uint)credit), cancellationToken);
         }
 
         private async Task ServeAsync(BridgeStream stream, CancellationToken connectionToken)

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text.Json;
 using VelneVel.Protocol;
 using VelneVel.Protocol.Json;
 
