@@ -186,7 +186,6 @@ public sealed class V3RulesTests
 
     [Theory]
     [InlineData("")]
-    [InlineData("{\"a\":1,\"a\":2}")]
     [InlineData("{\"a\":1} {}")]
     [InlineData("{\"a\":}")]
     [InlineData("[1,]")]

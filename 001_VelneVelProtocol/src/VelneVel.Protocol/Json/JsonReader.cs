@@ -5,7 +5,7 @@ namespace VelneVel.Protocol.Json;
 /// <summary>Parses JSON into the writer's ordered <see cref="JNode"/> tree.</summary>
 public static class JsonReader
 {
-    /// <summary>The tree of a JSON document; malformed JSON or a repeated key is a <see cref="JsonShapeException"/>.</summary>
+    /// <summary>The tree of a JSON document; malformed JSON is a <see cref="JsonShapeException"/>.</summary>
     public static JNode Parse(ReadOnlySpan<byte> utf8)
     {
         var reader = new Utf8JsonReader(utf8, new JsonReaderOptions { MaxDepth = 256 });
@@ -30,11 +30,9 @@ public static class JsonReader
         {
             case JsonTokenType.StartObject:
                 var obj = new JObject();
-                var keys = new HashSet<string>(StringComparer.Ordinal);
                 while (reader.Read() && reader.TokenType != JsonTokenType.EndObject)
                 {
                     var key = reader.GetString()!;
-                    if (!keys.Add(key)) throw new JsonShapeException($"duplicate key {key}");
                     reader.Read();
                     obj.Add(key, Read(ref reader));
                 }
