@@ -23,7 +23,6 @@ public sealed class RelayStubServer : IAsyncDisposable
     public const int MaxTtlSeconds = 604800;
     public const int DefaultPhoneTtlSeconds = 86400;
     public const int EnrollTtlSeconds = 86400;
-    public const int MaxRequestBodyBytes = 16 * 1024 * 1024;
 
     private sealed class Tunnel(string id, string target)
     {
@@ -44,9 +43,6 @@ public sealed class RelayStubServer : IAsyncDisposable
     public static readonly TimeSpan PingInterval = TimeSpan.FromSeconds(20);
     public static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(60);
 
-    /// <summary>Whether an origin's bridge is connected to the tunnel.</summary>
-    public bool IsBridged(string tunnelID) => _tunnels.TryGetValue(tunnelID, out var t) && t.Bridge is { IsOpen: true };
-
     /// <summary>Starts listening on url (port 0 picks a free port).</summary>
     public static async Task<RelayStubServer> StartAsync(string url = "http://127.0.0.1:0", Action<string>? log = null,
         CancellationToken cancellationToken = default)
@@ -55,7 +51,6 @@ public sealed class RelayStubServer : IAsyncDisposable
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = [] });
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls(url);
-        builder.WebHost.ConfigureKestrel(k => k.Limits.MaxRequestBodySize = MaxRequestBodyBytes);
         var app = builder.Build();
         app.UseWebSockets();
         app.MapPost("/v2/enroll", relay.EnrollAsync);
@@ -95,7 +90,7 @@ public sealed class RelayStubServer : IAsyncDisposable
     {
         var body = await ReadObjectAsync(context);
         var target = body?["targetDeviceID"] is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
-        if (string.IsNullOrEmpty(target) || target.Length > 128)
+        if (string.IsNullOrEmpty(target))
         {
             await StubBridge.Fail(context, 400, "invalid_target");
             return;

@@ -2,7 +2,7 @@
 // It answers SSDP M-SEARCH (unicast, on a free UDP port of 127.0.0.1) with a LOCATION, serves a device
 // description naming a WANIPConnection service, and answers the SOAP actions GetExternalIPAddress,
 // AddPortMapping and DeletePortMapping from its own mapping table. It forwards nothing: the external
-// address it reports is only a value (a documentation address by default) that nothing connects to.
+// address it reports is only a value (a documentation address) that nothing connects to.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -30,17 +30,16 @@ public sealed class UpnpGatewayStub : IAsyncDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly List<Task> _loops = [];
 
-    /// <param name="externalAddress">The WAN address reported by GetExternalIPAddress (never contacted).</param>
-    public UpnpGatewayStub(string externalAddress = "203.0.113.7")
+    public UpnpGatewayStub()
     {
-        ExternalAddress = externalAddress;
         _ssdp.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         _http.Start();
         _loops.Add(Task.Run(SsdpLoopAsync));
         _loops.Add(Task.Run(HttpLoopAsync));
     }
 
-    public string ExternalAddress { get; }
+    /// <summary>The WAN address reported by GetExternalIPAddress (never contacted).</summary>
+    public string ExternalAddress => "203.0.113.7";
     /// <summary>Where M-SEARCH requests go (127.0.0.1, a free port).</summary>
     public IPEndPoint SsdpEndpoint => (IPEndPoint)_ssdp.LocalEndPoint!;
     public Uri Location => new($"http://127.0.0.1:{((IPEndPoint)_http.LocalEndpoint).Port}{DescriptionPath}");
@@ -48,11 +47,7 @@ public sealed class UpnpGatewayStub : IAsyncDisposable
     public (int Code, string Description)? RefuseAddPortMapping { get; set; }
     public Action<string>? Log { get; set; }
 
-    /// <summary>The live mappings (expired leases dropped).</summary>
-    public IReadOnlyList<PortMapping> Mappings
-    {
-        get { DropExpired(); return [.. _table.Values]; }
-    }
+    public IReadOnlyList<PortMapping> Mappings => [.. _table.Values];
 
     public async ValueTask DisposeAsync()
     {
@@ -78,7 +73,7 @@ public sealed class UpnpGatewayStub : IAsyncDisposable
             if (!lines[0].StartsWith("M-SEARCH * HTTP/1.1", StringComparison.OrdinalIgnoreCase)) continue;
             var headers = Headers(lines.Skip(1));
             if (headers.GetValueOrDefault("MAN") != "\"ssdp:discover\"" || headers.GetValueOrDefault("ST") is not { } st) continue;
-            if (st is not ("ssdp:all" or "upnp:rootdevice" or DeviceType or ServiceType)) continue;
+            if (st is not (DeviceType or ServiceType)) continue;
             var answer = $"HTTP/1.1 200 OK\r\nCACHE-CONTROL: max-age=1800\r\nEXT:\r\nLOCATION: {Location}\r\n" +
                          $"SERVER: VelneVel-UpnpStub/1.0 UPnP/1.1\r\nST: {st}\r\nUSN: uuid:{_uuid}::{st}\r\n\r\n";
             try { await _ssdp.SendToAsync(Encoding.ASCII.GetBytes(answer), SocketFlags.None, received.RemoteEndPoint, _stop.Token); }
@@ -190,7 +185,6 @@ public sealed class UpnpGatewayStub : IAsyncDisposable
             args = call.Elements().ToDictionary(e => e.Name.LocalName, e => e.Value.Trim());
         }
         catch (XmlException) { return Fault(402, "Invalid Args"); }
-        DropExpired();
         Log?.Invoke($"upnp stub: {action} {string.Join(' ', args.Select(a => $"{a.Key}={a.Value}"))}");
         return action switch
         {
@@ -209,12 +203,9 @@ public sealed class UpnpGatewayStub : IAsyncDisposable
             !IPAddress.TryParse(args.GetValueOrDefault("NewInternalClient"), out _) ||
             !int.TryParse(args.GetValueOrDefault("NewLeaseDuration"), out var lease) || lease < 0)
             return Fault(402, "Invalid Args");
+        // A renewal replaces the entry with a new lease.
         var key = (args["NewProtocol"], externalPort);
-        var client = args["NewInternalClient"];
-        // Another host holding the port is a conflict; the same host renews or replaces its entry.
-        if (_table.TryGetValue(key, out var existing) && existing.InternalClient != client)
-            return Fault(718, "ConflictInMappingEntry");
-        _table[key] = new PortMapping(key.Item1, externalPort, client, internalPort,
+        _table[key] = new PortMapping(key.Item1, externalPort, args["NewInternalClient"], internalPort,
             args.GetValueOrDefault("NewPortMappingDescription") ?? "", lease,
             lease == 0 ? null : DateTimeOffset.UtcNow.AddSeconds(lease));
         return Answer("AddPortMapping");
@@ -224,18 +215,12 @@ public sealed class UpnpGatewayStub : IAsyncDisposable
     {
         if (!Port(args, "NewExternalPort", out var externalPort) || args.GetValueOrDefault("NewProtocol") is not { } protocol)
             return Fault(402, "Invalid Args");
-        return _table.TryRemove((protocol, externalPort), out _) ? Answer("DeletePortMapping") : Fault(714, "NoSuchEntryInArray");
+        _table.TryRemove((protocol, externalPort), out _);
+        return Answer("DeletePortMapping");
     }
 
     private static bool Port(Dictionary<string, string> args, string name, out int port) =>
         int.TryParse(args.GetValueOrDefault(name), out port) && port is > 0 and <= 65535;
-
-    private void DropExpired()
-    {
-        var now = DateTimeOffset.UtcNow;
-        foreach (var (key, mapping) in _table)
-            if (mapping.ExpiresAt is { } at && at <= now) _table.TryRemove(key, out _);
-    }
 
     private static (int, string) Answer(string action, params (string Name, string Value)[] values) =>
         (200, Envelope($"<u:{action}Response xmlns:u=\"{ServiceType}\">" +

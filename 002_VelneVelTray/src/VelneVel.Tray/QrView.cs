@@ -8,8 +8,9 @@ namespace VelneVel.Tray;
 /// Nothing is drawn while the payload is null.</summary>
 internal sealed class QrView : Control
 {
+    /// <summary>How much of the code may be damaged and still read.</summary>
+    private const QrEcc Ecc = QrEcc.Medium;
     private string? _payload;
-    private QrEcc _ecc = QrEcc.Medium;
     private QRCodeData? _code;
 
     public QrView()
@@ -28,28 +29,10 @@ internal sealed class QrView : Control
         {
             if (value == _payload) return;
             _payload = value;
-            Reset();
+            _code?.Dispose();
+            _code = null;
+            Invalidate();
         }
-    }
-
-    /// <summary>How much of the code may be damaged and still read.</summary>
-    [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    public QrEcc Ecc
-    {
-        get => _ecc;
-        set
-        {
-            if (value == _ecc) return;
-            _ecc = value;
-            Reset();
-        }
-    }
-
-    private void Reset()
-    {
-        _code?.Dispose();
-        _code = null;
-        Invalidate();
     }
 
     private static QRCodeGenerator.ECCLevel Level(QrEcc ecc) => ecc switch
@@ -64,7 +47,7 @@ internal sealed class QrView : Control
     {
         base.OnPaint(e);
         if (_payload is null) return;
-        _code ??= QRCodeGenerator.GenerateQrCode(_payload, Level(_ecc));
+        _code ??= QRCodeGenerator.GenerateQrCode(_payload, Level(Ecc));
 
         // The matrix already holds the quiet zone around the code.
         var modules = _code.ModuleMatrix;

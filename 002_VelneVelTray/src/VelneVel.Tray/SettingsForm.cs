@@ -43,9 +43,7 @@ internal sealed class SettingsForm : Form
         blocked.Visible = model.StartAtSignInBlockedByTaskManager;
         signIn.CheckedChanged += (_, _) =>
         {
-            try { model.SetStartAtSignIn(signIn.Checked); }
-            catch (Exception error) when (error is UnauthorizedAccessException or System.Security.SecurityException or IOException)
-            { log.Write("start at sign-in: " + error.Message); }
+            model.SetStartAtSignIn(signIn.Checked);
             blocked.Visible = model.StartAtSignInBlockedByTaskManager;
         };
         column.Controls.Add(signIn);

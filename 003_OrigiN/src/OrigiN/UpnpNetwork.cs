@@ -21,15 +21,13 @@ public sealed class UpnpNetwork : IUpnpNetwork, IDisposable
     public async Task<IReadOnlyList<Uri>> DiscoverAsync(IReadOnlyList<string> searchTargets, TimeSpan timeout,
         CancellationToken cancellationToken)
     {
-        bool v6 = _ssdp.AddressFamily == AddressFamily.InterNetworkV6;
-        using var socket = new Socket(_ssdp.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
-        socket.Bind(new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0));
-        if (!v6) socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 2);
+        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket.Bind(new IPEndPoint(IPAddress.Any, 0));
+        socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 2);
         int mx = Math.Clamp((int)Math.Ceiling(timeout.TotalSeconds), 1, 5);
-        string host = v6 ? $"[{_ssdp.Address}]:{_ssdp.Port}" : _ssdp.ToString();
         foreach (var target in searchTargets)
         {
-            var message = $"M-SEARCH * HTTP/1.1\r\nHOST: {host}\r\nMAN: \"ssdp:discover\"\r\nMX: {mx}\r\nST: {target}\r\n\r\n";
+            var message = $"M-SEARCH * HTTP/1.1\r\nHOST: {_ssdp}\r\nMAN: \"ssdp:discover\"\r\nMX: {mx}\r\nST: {target}\r\n\r\n";
             // No route to the group (no network) means no gateway answers.
             try { await socket.SendToAsync(Encoding.ASCII.GetBytes(message), SocketFlags.None, _ssdp, cancellationToken); }
             catch (SocketException) { }
@@ -39,7 +37,7 @@ public sealed class UpnpNetwork : IUpnpNetwork, IDisposable
         using var window = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         window.CancelAfter(timeout);
         var buffer = new byte[8192];
-        EndPoint any = new IPEndPoint(v6 ? IPAddress.IPv6Any : IPAddress.Any, 0);
+        EndPoint any = new IPEndPoint(IPAddress.Any, 0);
         while (true)
         {
             SocketReceiveFromResult received;

@@ -128,7 +128,7 @@ public sealed class UpnpPortMapper : IAsyncDisposable
             throw new UpnpException("GetExternalIPAddress: the gateway reported no external address");
 
         int externalPort = _options.ExternalPort ?? _internalPort;
-        var lease = _options.FallbackLease > TimeSpan.Zero ? _options.FallbackLease : TimeSpan.Zero;
+        var lease = _options.FallbackLease;
         await SoapAsync(gateway, "AddPortMapping",
         [
             ("NewRemoteHost", ""),

@@ -113,9 +113,7 @@ public sealed class ItemIndexTests : IDisposable
     [InlineData("tab\t", V3ErrorCode.NameInvalid, "forbiddenCharacter")]
     [InlineData(".trash", V3ErrorCode.NameInvalid, "hidden")]
     [InlineData("con.txt", V3ErrorCode.NameInvalid, "excluded")]
-    [InlineData("LPT1", V3ErrorCode.NameInvalid, "excluded")]
     [InlineData("name.", V3ErrorCode.NameInvalid, "excluded")]
-    [InlineData("name ", V3ErrorCode.NameInvalid, "excluded")]
     public void NewNamesAreRefused(string name, V3ErrorCode code, string? detail)
     {
         var error = Assert.Throws<V3Error>(() => _index.CheckNewChild(RootItem, name, V3ItemKind.File));

@@ -38,6 +38,9 @@ internal sealed class Phone : IDisposable
     public string DeviceID { get; }
     public string SessionID { get; private set; } = "";
 
+    /// <summary>When set, requests go through this relay tunnel with its phone token instead of to the LAN endpoint.</summary>
+    public (Uri Tunnel, string Token)? Relay { get; set; }
+
     /// <summary>POSTs a pair request; a 200 answer is verified and its session kept.</summary>
     public async Task<(int Status, string? Error)> PairAsync(byte[]? code = null)
     {
@@ -91,8 +94,11 @@ internal sealed class Phone : IDisposable
     async Task<Reply> SendRawAsync(string method, string target, Dictionary<string, string> headers, byte[] body,
         ulong sequence, string responseType)
     {
-        using var message = new HttpRequestMessage(new HttpMethod(method), target);
+        using var message = new HttpRequestMessage(new HttpMethod(method), Relay is { } relay
+            ? new Uri(relay.Tunnel, target.TrimStart('/')) : new Uri(target, UriKind.Relative));
         foreach (var (name, value) in headers) message.Headers.TryAddWithoutValidation(name, value);
+        if (Relay is { } tunnel)
+            message.Headers.Add(VelneVel.Stubs.Relay.RelayStubServer.PhoneAuthorizationHeader, "Bearer " + tunnel.Token);
         if (body.Length > 0)
             message.Content = new ByteArrayContent(body)
                 { Headers = { ContentType = new MediaTypeHeaderValue(DirectHttp.EnvelopeContentType) } };

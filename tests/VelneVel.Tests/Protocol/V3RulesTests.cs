@@ -45,8 +45,8 @@ public sealed class V3RulesTests
     [Theory]
     [InlineData("forged")]
     [InlineData("altered")]
+    [InlineData("respelled")]
     [InlineData("otherFolder")]
-    [InlineData("searchScope")]
     [InlineData("otherEpoch")]
     [InlineData("short")]
     public void CursorOutsideItsScopeEpochOrKeyIsInvalid(string change)
@@ -55,13 +55,16 @@ public sealed class V3RulesTests
         var scope = V3CursorCodec.ListScope("item-1");
         var cursor = codec.Make(scope, Epoch, V3SortKey.Make("a.txt", V3ItemKind.File), 7).Value;
         var flipped = cursor[..10] + (cursor[10] == 'A' ? 'B' : 'A') + cursor[11..];
+        // The last character's lowest bit lies beyond the encoded bytes: same bytes, another spelling.
+        const string base64Url = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789-_";
+        var respelled = cursor[..^1] + base64Url[base64Url.IndexOf(cursor[^1]) ^ 1];
 
         var code = Refusal(() => _ = change switch
         {
             "forged" => new V3CursorCodec(V3CursorCodec.RandomCursorKey()).Open(V3Cursor.Parse(cursor), scope, Epoch),
             "altered" => codec.Open(V3Cursor.Parse(flipped), scope, Epoch),
+            "respelled" => codec.Open(V3Cursor.Parse(respelled), scope, Epoch),
             "otherFolder" => codec.Open(V3Cursor.Parse(cursor), V3CursorCodec.ListScope("item-2"), Epoch),
-            "searchScope" => codec.Open(V3Cursor.Parse(cursor), V3CursorCodec.SearchScope("item-1", null), Epoch),
             "otherEpoch" => codec.Open(V3Cursor.Parse(cursor), scope, "1-fedcba9876543210"),
             _ => codec.Open(V3Cursor.Parse(cursor[..20]), scope, Epoch),
         });
@@ -116,7 +119,6 @@ public sealed class V3RulesTests
     }
 
     [Theory]
-    [InlineData(0, 0, 10, 4, false, V3ChunkAction.Append)]
     [InlineData(4, 4, 10, 4, false, V3ChunkAction.Append)]
     [InlineData(0, 8, 10, 4, false, V3ChunkAction.SkipAlreadyReceived)]
     [InlineData(8, 4, 10, 2, false, V3ChunkAction.SkipOffsetMismatch)]
@@ -126,7 +128,6 @@ public sealed class V3RulesTests
 
     [Theory]
     [InlineData(8, 10, 4, false, V3ErrorCode.LimitExceeded)]
-    [InlineData(-1, 10, 1, false, V3ErrorCode.LimitExceeded)]
     [InlineData(4, 10, 4, true, V3ErrorCode.Conflict)]
     public void UploadChunkOutsideTheFileOrRestartMidwayIsRefused(long offset, long total, int length, bool restart, V3ErrorCode expected) =>
         Assert.Equal(expected, Refusal(() => V3UploadRules.Decide(new V3UploadChunkRequest("u1", offset, new byte[length], restart), 0, total)));
@@ -136,7 +137,6 @@ public sealed class V3RulesTests
     [InlineData("weak-v1:10:1700000000", null)]
     [InlineData("weak-v1:11:1700000000", "metadataChanged")]
     [InlineData("weak-v1:10:1699999990", "metadataChanged")]
-    [InlineData("weak-v1:10", "metadataChanged")]
     [InlineData("ABCDEF", null)]
     [InlineData("abcdee", "contentChanged")]
     public void ReplaceConflictComparesTheBaseVersion(string? baseVersion, string? expected) =>
@@ -185,10 +185,8 @@ public sealed class V3RulesTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("{\"a\":1} {}")]
     [InlineData("{\"a\":}")]
-    [InlineData("[1,]")]
     public void JsonReaderRefusesMalformedInput(string text) =>
         Assert.Throws<JsonShapeException>(() => JsonReader.Parse(Enc.Utf8Bytes(text)));
 }

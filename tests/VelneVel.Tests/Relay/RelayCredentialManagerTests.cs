@@ -35,11 +35,12 @@ public sealed class RelayCredentialManagerTests : IAsyncLifetime
         var claims = RelayTokenClaims.Parse(first)!;
         Assert.Equal(("bridge", (long)RelayTokenTtlSeconds), (claims.Scope, claims.ExpiresAt - claims.IssuedAt));
 
-        now += TimeSpan.FromSeconds(RelayTokenTtlSeconds / 2 - 60);
+        // Kept until half its life, renewed with itself once past it.
+        now = DateTimeOffset.FromUnixTimeSeconds(claims.IssuedAt + RelayTokenTtlSeconds / 2 - 1);
         Assert.Equal(Maintenance.UpToDate, await manager.MaintainBridgeTokenAsync());
         Assert.Equal(first, manager.CurrentBridgeToken());
 
-        now += TimeSpan.FromSeconds(120);
+        now += TimeSpan.FromSeconds(1);
         Assert.Equal(Maintenance.Renewed, await manager.MaintainBridgeTokenAsync());
         var renewed = manager.CurrentBridgeToken()!;
         Assert.NotEqual(first, renewed);

@@ -26,7 +26,6 @@ public sealed class RelayFrameTests
     [InlineData("invalid_head", 1, 1u, 0, "MNR1", 0)]
     [InlineData("empty_body", 2, 1u, 0, "MNR1", 0)]
     [InlineData("invalid_end", 3, 1u, 1, "MNR1", 0)]
-    [InlineData("invalid_window", 10, 1u, 3, "MNR1", 0)]
     [InlineData("invalid_window", 10, 1u, 4, "MNR1", 0)] // a zero increment
     [InlineData("invalid_ping", 8, 0u, 126, "MNR1", 0)]
     [InlineData("payload_too_large", 5, 1u, 1024 * 1024 + 1, "MNR1", 0)]

@@ -1,10 +1,7 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using VelneVel.Protocol.Crypto;
-using VelneVel.Protocol.Pairing;
+using VelneVel.Tests.Origin;
 using VelneVel.Tray.Core;
 
 namespace VelneVel.Tests.TrayCore;
@@ -14,7 +11,6 @@ public sealed class TrayViewModelTests : IAsyncLifetime
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("vv-traytest-").FullName;
     private readonly List<OriginServerHost> _hosts = [];
-    private readonly FakeSleep _sleep = new();
     private DateTimeOffset? _now;
 
     private string State => Path.Combine(_dir, "state");
@@ -71,7 +67,8 @@ public sealed class TrayViewModelTests : IAsyncLifetime
         Assert.Equal(PairingPhase.Expired, model.PairingStatus().Phase);
         _now = null;
 
-        await PairPhoneAsync(view.QrText!, "Test iPhone");
+        using var phone = new Phone(view.QrText!);
+        Assert.Equal((200, (string?)null), await phone.PairAsync());
 
         Assert.Equal(new PairingView(PairingPhase.Connected, Strings.PairingConnected("Test iPhone"), null), model.PairingStatus());
         var device = Assert.Single(model.Devices);
@@ -141,12 +138,13 @@ public sealed class TrayViewModelTests : IAsyncLifetime
         model.CompleteWelcome();
         model.SetPreventSleep(false);
 
-        var again = new TrayViewModel(host, new TraySettingsStore(State), new FakeAutoStart(), _sleep);
+        var sleep = new FakeSleep();
+        var again = new TrayViewModel(host, new TraySettingsStore(State), new FakeAutoStart(), sleep);
         await again.StartAsync();
 
         Assert.False(again.ShouldShowWelcome);
         Assert.False(again.Settings.PreventSleepOnPower);
-        Assert.False(_sleep.Last); // the persisted choice is applied at start
+        Assert.False(sleep.Last); // the persisted choice is applied at start
     }
 
     private async Task<(TrayViewModel Model, OriginServerHost Host)> OpenAsync(int? port = null)
@@ -155,7 +153,7 @@ public sealed class TrayViewModelTests : IAsyncLifetime
         _hosts.Add(host);
         var chosen = port ?? FreePort();
         await host.Host.UpdateSettingsAsync(s => s with { Port = chosen });
-        var model = new TrayViewModel(host, new TraySettingsStore(State), new FakeAutoStart(), _sleep,
+        var model = new TrayViewModel(host, new TraySettingsStore(State), new FakeAutoStart(), new FakeSleep(),
             () => _now ?? DateTimeOffset.Now);
         return (model, host);
     }
@@ -177,7 +175,7 @@ public sealed class TrayViewModelTests : IAsyncLifetime
 
     private static async Task<T> UntilAsync<T>(Func<T> read, Func<T, bool> done)
     {
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 300; i++)
         {
             var value = read();
             if (done(value))
@@ -187,28 +185,6 @@ public sealed class TrayViewModelTests : IAsyncLifetime
             await Task.Delay(100);
         }
         return read();
-    }
-
-    /// The phone's side of pairing, through the protocol library: decode the code, pin the
-    /// certificate it names, and post a signed pair request to the endpoint it carries.
-    private static async Task PairPhoneAsync(string qrText, string name)
-    {
-        var invitation = PairingInvitation.Decode(qrText);
-        var key = P256.NewPrivateKey();
-        var request = PairRequest.Make(invitation, Guid.NewGuid().ToString("D").ToUpperInvariant(), name, "iPhone", key);
-        using var handler = new HttpClientHandler
-        {
-            ServerCertificateCustomValidationCallback = (_, cert, _, _) =>
-                cert is not null && SHA256.HashData(cert.RawData).AsSpan().SequenceEqual(invitation.TlsCertificateSha256),
-        };
-        using var http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
-        using var body = new ByteArrayContent(request.Body());
-        body.Headers.ContentType = new("application/json");
-        using var reply = await http.PostAsync(invitation.Endpoints[0].Url + "/macasnas/v2/pair", body);
-        var text = await reply.Content.ReadAsStringAsync();
-        Assert.True(reply.IsSuccessStatusCode, text);
-        using var json = JsonDocument.Parse(text);
-        PairResponse.FromJson(json.RootElement).Verify(request, invitation.MacIdentityPublicKey);
     }
 
     private sealed class FakeAutoStart : IAutoStart

@@ -14,7 +14,7 @@ public sealed class UpnpOriginTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
-    public async Task An_origin_with_upnp_on_publishes_the_mapped_endpoint_and_unmaps_it_when_stopped()
+    public async Task An_origin_with_upnp_on_maps_renews_and_publishes_its_port_and_unmaps_it_when_stopped()
     {
         await using var gateway = new UpnpGatewayStub();
         var share = Directory.CreateDirectory(Path.Combine(_dir, "share")).FullName;
@@ -25,14 +25,25 @@ public sealed class UpnpOriginTests : IDisposable
             Port = 0,
             Bind = IPAddress.Loopback,
             Watch = false,
-            Upnp = new OriginUpnpOptions { SsdpEndpoint = gateway.SsdpEndpoint, DiscoveryTimeout = TimeSpan.FromMilliseconds(300) },
+            Upnp = new OriginUpnpOptions
+            {
+                SsdpEndpoint = gateway.SsdpEndpoint,
+                DiscoveryTimeout = TimeSpan.FromMilliseconds(300),
+                FallbackLease = TimeSpan.FromSeconds(2),
+            },
         });
         try
         {
-            var status = await UpnpPortMapperTests.WaitForAsync(() => server.UpnpStatus, UpnpState.Mapped);
+            await UpnpPortMapperTests.WaitUntilAsync(() => server.UpnpStatus.State == UpnpState.Mapped);
             var endpoint = $"https://{gateway.ExternalAddress}:{server.Port}";
-            Assert.Equal(endpoint, status.PublicEndpoint);
-            Assert.Contains(gateway.Mappings, m => m.ExternalPort == server.Port && m.InternalPort == server.Port);
+            Assert.Equal(endpoint, server.UpnpStatus.PublicEndpoint);
+            // The external port defaults to the origin's, the internal client to the address facing the gateway.
+            var mapping = Assert.Single(gateway.Mappings);
+            Assert.Equal(("TCP", server.Port, "127.0.0.1", server.Port, 2), (mapping.Protocol, mapping.ExternalPort,
+                mapping.InternalClient, mapping.InternalPort, mapping.LeaseSeconds));
+            // The lease is renewed.
+            await UpnpPortMapperTests.WaitUntilAsync(() => gateway.Mappings.Single().ExpiresAt > mapping.ExpiresAt);
+            Assert.True(gateway.Mappings.Single().ExpiresAt > mapping.ExpiresAt);
 
             // The phone talks to the loopback endpoint only; the public one is just carried.
             var qrText = server.IssueInvitation().QrText;

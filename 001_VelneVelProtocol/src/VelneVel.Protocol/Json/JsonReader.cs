@@ -22,8 +22,6 @@ public static class JsonReader
         }
     }
 
-    public static JNode Parse(byte[] utf8) => Parse(utf8.AsSpan());
-
     private static JNode Read(ref Utf8JsonReader reader)
     {
         switch (reader.TokenType)

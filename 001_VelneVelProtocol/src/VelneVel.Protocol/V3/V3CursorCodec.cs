@@ -11,9 +11,8 @@ namespace VelneVel.Protocol.V3;
 /// </summary>
 public sealed class V3CursorCodec(byte[] key)
 {
-    private const byte Version = 1;
     private const int DigestBytes = 16, MacBytes = 16;
-    private const int HeaderBytes = 1 + 8 + DigestBytes;
+    private const int HeaderBytes = 8 + DigestBytes;
     // Base64url without padding: 256 characters carry 192 bytes.
     private const int MaxRawBytes = V3Cursor.MaxLength / 4 * 3;
     private const int MaxPrefixBytes = MaxRawBytes - HeaderBytes - MacBytes;
@@ -31,9 +30,8 @@ public sealed class V3CursorCodec(byte[] key)
     {
         var prefix = sortKey.AsSpan(0, Math.Min(sortKey.Length, MaxPrefixBytes));
         var payload = new byte[HeaderBytes + prefix.Length];
-        payload[0] = Version;
-        BinaryPrimitives.WriteInt64BigEndian(payload.AsSpan(1), rowID);
-        SHA256.HashData(sortKey).AsSpan(0, DigestBytes).CopyTo(payload.AsSpan(9));
+        BinaryPrimitives.WriteInt64BigEndian(payload, rowID);
+        SHA256.HashData(sortKey).AsSpan(0, DigestBytes).CopyTo(payload.AsSpan(8));
         prefix.CopyTo(payload.AsSpan(HeaderBytes));
         return V3Cursor.Parse(Enc.Base64Url(Enc.Concat(payload, Mac(scope, epoch, payload))));
     }
@@ -42,13 +40,14 @@ public sealed class V3CursorCodec(byte[] key)
     public V3CursorPosition Open(V3Cursor cursor, string scope, string epoch)
     {
         var raw = Enc.FromBase64Url(cursor.Value);
-        if (raw is null || raw.Length < HeaderBytes + MacBytes || raw.Length > MaxRawBytes)
+        // Another spelling of the same bytes (unused trailing bits set) is an altered cursor too.
+        if (raw is null || raw.Length < HeaderBytes + MacBytes || Enc.Base64Url(raw) != cursor.Value)
             throw new V3Error(V3ErrorCode.CursorInvalid);
         var payload = raw[..^MacBytes];
-        if (!Enc.FixedTimeEquals(raw.AsSpan(raw.Length - MacBytes), Mac(scope, epoch, payload)) || payload[0] != Version)
+        if (!Enc.FixedTimeEquals(raw.AsSpan(raw.Length - MacBytes), Mac(scope, epoch, payload)))
             throw new V3Error(V3ErrorCode.CursorInvalid);
-        return new V3CursorPosition(payload[HeaderBytes..], BinaryPrimitives.ReadInt64BigEndian(payload.AsSpan(1)),
-            payload[9..HeaderBytes]);
+        return new V3CursorPosition(payload[HeaderBytes..], BinaryPrimitives.ReadInt64BigEndian(payload),
+            payload[8..HeaderBytes]);
     }
 
     private byte[] Mac(string scope, string epoch, byte[] payload)

@@ -19,7 +19,6 @@ public static class V3Epoch
         epoch.Length == 18 && epoch.StartsWith("1-", StringComparison.Ordinal) && epoch[2..].All(char.IsAsciiHexDigit);
 
     public static long? ParseSeq(string text) =>
-        text.Length > 0 && text.All(char.IsAsciiDigit)
-        && long.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long seq)
+        long.TryParse(text, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out long seq)
             ? seq : null;
 }

@@ -50,8 +50,8 @@ public static class FileIdentity
     {
         public string FileKey(string path)
         {
-            // struct stat starts with st_dev and has st_ino at offset 8 on Linux (x64, arm64) and macOS;
-            // 256 bytes hold the whole struct on each.
+            // struct stat starts with st_dev and has st_ino at offset 8 on Linux (x64, arm64) and on macOS
+            // with 64-bit inodes (arm64; its st_dev is 32 bits); 256 bytes hold the whole struct on each.
             var buffer = new byte[256];
             if (stat(path, buffer) != 0)
                 throw new IOException($"no file identity for {path}: errno {Marshal.GetLastPInvokeError()}");
