@@ -61,8 +61,10 @@ public static class P256
 	{
 		if (!IsValidScalar(privateScalar))
 			throw new CryptographicException("invalid P-256 private key");
-		var (x, y) = Multiply(FromBytes(privateScalar), Gx, Gy);
-		return [.. ToBytes32(x), .. ToBytes32(y)];
+		// The platform derives the point in constant time.
+		using var key = ECDiffieHellman.Create(new ECParameters { Curve = ECCurve.NamedCurves.nistP256, D = privateScalar.ToArray() });
+		var q = key.ExportParameters(false).Q;
+		return [.. q.X!, .. q.Y!];
 	}
 
 	public static byte[] X963(ReadOnlySpan<byte> raw64)

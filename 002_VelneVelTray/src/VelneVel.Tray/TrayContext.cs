@@ -266,9 +266,10 @@ internal sealed class WelcomeForm : Form
 
     private void Welcome(FlowLayoutPanel column)
     {
+        using var icon = new Icon(Theme.AppIcon, 256, 256);
         var mark = new PictureBox
         {
-            Image = new Icon(Theme.AppIcon, 256, 256).ToBitmap(),
+            Image = icon.ToBitmap(),
             SizeMode = PictureBoxSizeMode.Zoom,
             Size = new Size(88, 88),
             Margin = new Padding(0, 8, 0, 12),

@@ -79,7 +79,8 @@ public sealed class RelayCredentialManager : IDisposable
             {
                 minted = await _client.EnrollAsync(_deviceID, cancellationToken);
             }
-            catch (Exception e) when (e is RelayWorkerException or HttpRequestException or TaskCanceledException)
+            catch (Exception e) when (e is RelayWorkerException or HttpRequestException or TaskCanceledException
+                && !cancellationToken.IsCancellationRequested)
             {
                 Record("relay enrollment failed: " + e.Message);
                 return null;

@@ -38,6 +38,7 @@ public sealed class RelayBridgeTests : IAsyncLifetime
 
     [Theory]
     [InlineData("macasnas/v3/hello", 5, 200)]
+    [InlineData("macasnas/v3/hello?a=1", 0, 200)]
     [InlineData("macasnas/v3/hello", RelayBridge.MaxRequestBodyBytes + 1, 413)]
     [InlineData("etc/passwd", 0, 502)]
     [InlineData("macasnas/vx/hello", 0, 502)]

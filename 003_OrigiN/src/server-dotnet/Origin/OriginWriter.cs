@@ -279,6 +279,10 @@ public sealed class OriginWriter {
         foreach (var file in Directory.EnumerateFiles(_uploads)) {
             try { if (File.GetLastWriteTimeUtc(file) < cutoff) File.Delete(file); } catch (IOException) { /* in use; next sweep */ }
         }
+        // A gate whose session is gone (purged, or never started) goes too.
+        foreach (var uploadID in _uploadLocks.Keys) {
+            if (!File.Exists(SidecarPath(uploadID))) _uploadLocks.TryRemove(uploadID, out _);
+        }
     }
 
     private void EnsureCapacity(long additionalBytes) {

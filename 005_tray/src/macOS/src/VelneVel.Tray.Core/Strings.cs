@@ -34,6 +34,7 @@ public static class Strings
         "DetailRunning",
         "DetailPreparing",
         "DetailNoFolders",
+        "DetailStopped",
         "DetailStartFailed",
         "DetailPortInUse",
         "DetailFolderMissing",
@@ -138,6 +139,7 @@ public static class Strings
     public static string DetailRunning(object address) => Format("DetailRunning", address);
     public static string DetailPreparing => Get("DetailPreparing");
     public static string DetailNoFolders => Get("DetailNoFolders");
+    public static string DetailStopped => Get("DetailStopped");
     public static string DetailStartFailed(object message) => Format("DetailStartFailed", message);
     public static string DetailPortInUse(object port) => Format("DetailPortInUse", port);
     public static string DetailFolderMissing(object folder) => Format("DetailFolderMissing", folder);

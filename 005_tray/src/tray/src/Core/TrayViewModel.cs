@@ -107,7 +107,7 @@ public sealed class TrayViewModel
                 default:
                     return _host.Folders.Count == 0
                         ? new StatusView(SharingState.NeedsAttention, Strings.StateNeedsAttention, Strings.DetailNoFolders)
-                        : new StatusView(SharingState.Stopped, Strings.StateStopped, Strings.DetailNoFolders);
+                        : new StatusView(SharingState.Stopped, Strings.StateStopped, Strings.DetailStopped);
             }
         }
     }

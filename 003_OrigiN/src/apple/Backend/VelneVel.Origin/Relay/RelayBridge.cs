@@ -341,8 +341,10 @@ public sealed class RelayBridge : IAsyncDisposable
                 await SendErrorAsync(frame.StreamID, "invalid_request", cancellationToken);
                 return;
             }
+            var query = target?.IndexOf('?') ?? -1;
             if (method is null || !Methods.Contains(method) || frame.StreamID == 0
-                || target is null || value is null || !IsValidOriginTarget(target, ""))
+                || target is null || value is null
+                || !IsValidOriginTarget(query < 0 ? target : target[..query], query < 0 ? "" : target[(query + 1)..]))
             {
                 await SendErrorAsync(frame.StreamID, "invalid_request", cancellationToken);
                 return;
@@ -362,7 +364,7 @@ public sealed class RelayBridge : IAsyncDisposable
             long credit;
             JObject window;
             if (lengthOk) try { length = value.GetValueOrDefault("contentLength")?.AsInteger(); } catch { length = null; }
-            if (!lengthOk || !methodOk || long.TryParse(headers.GetValueOrDefault("content-length"), NumberStyles.None, CultureInfo.InvariantCulture, out _) || length != null || headers.ContainsKey("transfer-encoding") || headers.ContainsKey("expect"))
+            if (!lengthOk || !methodOk || (long.TryParse(headers.GetValueOrDefault("content-length"), NumberStyles.None, CultureInfo.InvariantCulture, out var declared) && declared != length) || length is < 0 || headers.ContainsKey("transfer-encoding") || headers.ContainsKey("expect"))
             { await SendErrorAsync(frame.StreamID, "invalid_request", cancellationToken); return; }
             BridgeStream stream;
             lock (_lock)
