@@ -9,8 +9,6 @@ public static class P256
 	private static readonly BigInteger P = Parse("ffffffff00000001000000000000000000000000ffffffffffffffffffffffff");
 	private static readonly BigInteger N = Parse("ffffffff00000000ffffffffffffffffbce6faada7179e84f3b9cac2fc632551");
 	private static readonly BigInteger B = Parse("5ac635d8aa3a93e7b3ebbd55769886bc651d06b0cc53b0f63bce3c3e27d2604b");
-	private static readonly BigInteger Gx = Parse("6b17d1f2e12c4247f8bce6e563a440f277037d812deb33a0f4a13945d898c296");
-	private static readonly BigInteger Gy = Parse("4fe342e2fe1a7f9b8ee7eb4a7c0f9e162bce33576b315ececbb6406837bf51f5");
 
 	private static BigInteger Parse(string hex)
 	{
@@ -197,68 +195,5 @@ public static class P256
 			key = RandomNumberGenerator.GetBytes(32);
 		} while (!IsValidScalar(key));
 		return key;
-	}
-
-	// Jacobian-coordinate arithmetic for P-256.
-	private static (BigInteger X, BigInteger Y) Multiply(BigInteger k, BigInteger x, BigInteger y)
-	{
-		var acc = (X: BigInteger.Zero, Y: BigInteger.One, Z: BigInteger.Zero);
-		var pt = (X: x, Y: y, Z: BigInteger.One);
-		for (var i = (int)k.GetBitLength() - 1; i >= 0; i--)
-		{
-			acc = Double(acc);
-			if (!(k >> i).IsEven)
-				acc = Add(acc, pt);
-		}
-		if (acc.Z.IsZero)
-			throw new CryptographicException("point at infinity");
-		var zInv = BigInteger.ModPow(acc.Z, P - 2, P);
-		var zInv2 = Mod(zInv * zInv, P);
-		return (Mod(acc.X * zInv2, P), Mod(acc.Y * zInv2 * zInv, P));
-	}
-
-	private static (BigInteger X, BigInteger Y, BigInteger Z) Double((BigInteger X, BigInteger Y, BigInteger Z) p)
-	{
-		if (p.Z.IsZero || p.Y.IsZero)
-			return (BigInteger.Zero, BigInteger.One, BigInteger.Zero);
-		var zz = Mod(p.Z * p.Z, P);
-		var m = Mod(3 * (p.X - zz) * (p.X + zz), P);
-		var yy = Mod(p.Y * p.Y, P);
-		var s = Mod(4 * p.X * yy, P);
-		var x = Mod(m * m - 2 * s, P);
-		var y = Mod(m * (s - x) - 8 * yy * yy, P);
-		var z = Mod(2 * p.Y * p.Z, P);
-		return (x, y, z);
-	}
-
-	private static (BigInteger X, BigInteger Y, BigInteger Z) Add(
-		(BigInteger X, BigInteger Y, BigInteger Z) p,
-		(BigInteger X, BigInteger Y, BigInteger Z) q
-	)
-	{
-		if (p.Z.IsZero)
-			return q;
-		if (q.Z.IsZero)
-			return p;
-		var z1z1 = Mod(p.Z * p.Z, P);
-		var z2z2 = Mod(q.Z * q.Z, P);
-		var u1 = Mod(p.X * z2z2, P);
-		var u2 = Mod(q.X * z1z1, P);
-		var s1 = Mod(p.Y * q.Z * z2z2, P);
-		var s2 = Mod(q.Y * p.Z * z1z1, P);
-		if (u1 == u2)
-		{
-			if (s1 != s2)
-				return (BigInteger.Zero, BigInteger.One, BigInteger.Zero);
-			return Double(p);
-		}
-		var h = Mod(u2 - u1, P);
-		var r = Mod(s2 - s1, P);
-		var hh = Mod(h * h, P);
-		var hhh = Mod(hh * h, P);
-		var x = Mod(r * r - hhh - 2 * u1 * hh, P);
-		var y = Mod(r * (u1 * hh - x) - s1 * hhh, P);
-		var z = Mod(h * p.Z * q.Z, P);
-		return (x, y, z);
 	}
 }
