@@ -36,7 +36,7 @@ public sealed class ReplayGuard
         {
             lock (_persistLock)
             {
-                if (_floors.TryGetValue(deviceID, out var f) && f.Ts + 300 >= nowSeconds
+                if (_floors.TryGetValue(deviceID, out var f) && f.Ts + PairedRequestAuth.AllowedClockSkewSeconds >= nowSeconds
                     && (timestamp, sequence).CompareTo(f) <= 0) return false;
             }
         }
@@ -46,7 +46,7 @@ public sealed class ReplayGuard
             foreach (var key in set.Where(e => e.Value < nowSeconds).Select(e => e.Key).ToList())
                 set.Remove(key);
             if (set.ContainsKey(nonce) || set.Count >= maximumNoncesPerDevice) return false;
-            set[nonce] = timestamp + 300;
+            set[nonce] = timestamp + PairedRequestAuth.AllowedClockSkewSeconds;
         }
         if (_path != null) Persist(deviceID, timestamp, sequence, nowSeconds);
         return true;

@@ -147,12 +147,12 @@ public static class JsonWriter
         var text = value.ToString("R", CultureInfo.InvariantCulture);
         if (text.StartsWith('-')) text = text[1..];
         int? exp = null;
-        var upper = text.IndexOfAny(['E', 'e']);
+        var exponentIndex = text.IndexOfAny(['E', 'e']);
         string mantissa;
-        if (upper >= 0)
+        if (exponentIndex >= 0)
         {
-            exp = int.Parse(text[(upper + 1)..], CultureInfo.InvariantCulture);
-            mantissa = text[..upper];
+            exp = int.Parse(text[(exponentIndex + 1)..], CultureInfo.InvariantCulture);
+            mantissa = text[..exponentIndex];
         }
         else mantissa = text;
 

@@ -20,7 +20,7 @@ public sealed record LegacyPairingPayload
     public JObject ToJson()
     {
         return new JObject()
-            .Add("schemaVersion", (long)SchemaVersion)
+            .Add("schemaVersion", SchemaVersion)
             .Add("type", Type)
             .Add("deviceID", DeviceID)
             .Add("displayName", DisplayName)

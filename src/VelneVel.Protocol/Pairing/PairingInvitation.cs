@@ -77,7 +77,7 @@ public sealed record PairingInvitation
         s.Write(P256.Compressed(MacAgreementPublicKey));
         s.Write(P256.Compressed(MacIdentityPublicKey));
         LengthPrefixed(s, MacDeviceID, MaximumDeviceIDBytes);
-        LengthPrefixed(s, MacDisplayName, 64);
+        LengthPrefixed(s, MacDisplayName, MaximumDisplayNameBytes);
         s.WriteByte((byte)Endpoints.Count);
         foreach (PairingEndpoint e in Endpoints)
         {
@@ -123,7 +123,7 @@ public sealed record PairingInvitation
         if (!Read(3).AsSpan().SequenceEqual("MNP"u8)) throw new PairingFormatException("malformed");
         if (Read(1)[0] != 2) throw new PairingFormatException("unsupported version");
         uint secs = BinaryPrimitives.ReadUInt32BigEndian(Read(4));
-        byte[] code = Read(16), tls = Read(32), agreement = Read(33), identity = Read(33);
+        byte[] code = Read(CodeBytes), tls = Read(32), agreement = Read(33), identity = Read(33);
         string mac = ReadString(), display = ReadString();
         byte count = Read(1)[0];
         if (count > MaximumEndpoints) throw new PairingFormatException("too many endpoints");
@@ -139,20 +139,20 @@ public sealed record PairingInvitation
             }, url));
         }
         if (pos != data.Length) throw new PairingFormatException("malformed");
-        byte[] am;
-        try { am = P256.Decompress(agreement); }
+        byte[] agreementKey;
+        try { agreementKey = P256.Decompress(agreement); }
         catch (CryptographicException) { throw new PairingFormatException("invalid agreement key"); }
-        byte[] im;
-        try { im = P256.Decompress(identity); }
+        byte[] identityKey;
+        try { identityKey = P256.Decompress(identity); }
         catch (CryptographicException) { throw new PairingFormatException("invalid identity key"); }
         PairingInvitation invitation = new()
         {
             MacDeviceID = mac,
-            MacDisplayName = TruncateUtf8(display, 64),
+            MacDisplayName = TruncateUtf8(display, MaximumDisplayNameBytes),
             Endpoints = endpoints,
             TlsCertificateSha256 = tls,
-            MacAgreementPublicKey = am,
-            MacIdentityPublicKey = im,
+            MacAgreementPublicKey = agreementKey,
+            MacIdentityPublicKey = identityKey,
             PairingCode = code,
             ExpiresAtUnix = secs,
         };

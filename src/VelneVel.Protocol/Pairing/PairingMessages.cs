@@ -83,7 +83,7 @@ public sealed record PairRequest
         get
         {
             var data = Enc.FromBase64Url(PairingCode);
-            return data is { Length: 16 } ? data : null;
+            return data is { Length: PairingInvitation.CodeBytes } ? data : null;
         }
     }
 

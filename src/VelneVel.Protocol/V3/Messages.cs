@@ -7,7 +7,7 @@ namespace VelneVel.Protocol.V3;
 
 public sealed record V3HelloResponse
 {
-    public int ProtocolVersion { get; init; } = 1;
+    public int ProtocolVersion { get; init; } = V3Protocol.Version;
     public required string Epoch { get; init; }
     public required V3Anchor Anchor { get; init; }
     public required List<V3Root> Roots { get; init; }
@@ -16,7 +16,7 @@ public sealed record V3HelloResponse
     public required V3Limits Limits { get; init; }
 
     public JObject ToJson() => new JObject()
-        .Add("protocolVersion", (long)ProtocolVersion).Add("epoch", Epoch)
+        .Add("protocolVersion", ProtocolVersion).Add("epoch", Epoch)
         .Add("anchor", Anchor.ToJson()).Add("roots", new JArray(Roots.Select(r => r.ToJson()))).Add("rootsVersion", RootsVersion)
         .Add("index", Index.ToJson()).Add("limits", Limits.ToJson());
 
@@ -34,7 +34,7 @@ public sealed record V3ListRequest(string FolderID, V3Cursor? Cursor = null, int
     public const int DefaultLimit = 1000;
 
     public JObject ToJson() => new JObject()
-        .Add("folderID", FolderID).AddIf("cursor", Cursor?.ToJson()).Add("limit", (long)Limit);
+        .Add("folderID", FolderID).AddIf("cursor", Cursor?.ToJson()).Add("limit", Limit);
 
     public static V3ListRequest FromJson(JsonElement o) => new(
         JsonRead.Str(o, "folderID"),

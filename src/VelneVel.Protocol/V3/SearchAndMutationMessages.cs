@@ -53,7 +53,7 @@ public sealed record V3UploadStartRequest(string ParentID, string Name, long Siz
 
 public sealed record V3UploadStartResponse(string UploadID, int ChunkSize)
 {
-    public JObject ToJson() => new JObject().Add("uploadID", UploadID).Add("chunkSize", (long)ChunkSize);
+    public JObject ToJson() => new JObject().Add("uploadID", UploadID).Add("chunkSize", ChunkSize);
     public static V3UploadStartResponse FromJson(JsonElement o) => new(JsonRead.Str(o, "uploadID"), (int)JsonRead.Int(o, "chunkSize"));
 }
 

@@ -86,11 +86,11 @@ public sealed record V3ItemRecord
     public required long Seq { get; init; }
     public int? ChildCount { get; init; }
     public V3FolderVersion? FolderVersion { get; init; }
-    public JObject ToJson() => new JObject().Add("itemID", ItemID).AddIf("parentID", ParentID).Add("rootID", RootID).Add("name", Name).Add("kind", V3Enums.Raw(Kind)).Add("size", Size).Add("modifiedAt", ModifiedAt).AddIf("contentHash", ContentHash).Add("generation", Generation).Add("seq", Seq).AddIf("childCount", (long?)ChildCount).AddIf("folderVersion", FolderVersion?.ToJson());
+    public JObject ToJson() => new JObject().Add("itemID", ItemID).AddIf("parentID", ParentID).Add("rootID", RootID).Add("name", Name).Add("kind", V3Enums.Raw(Kind)).Add("size", Size).Add("modifiedAt", ModifiedAt).AddIf("contentHash", ContentHash).Add("generation", Generation).Add("seq", Seq).AddIf("childCount", ChildCount).AddIf("folderVersion", FolderVersion?.ToJson());
     public static V3ItemRecord FromJson(JsonElement o)
     {
-        var r = new V3ItemRecord {ItemID=JsonRead.Str(o,"itemID"),ParentID=JsonRead.OptStr(o,"parentID"),RootID=JsonRead.Str(o,"rootID"),Name=JsonRead.Str(o,"name"),Kind=V3Protocol.EnumValue(JsonRead.Str(o,"kind"),V3Enums.Kinds),Size=JsonRead.Int(o,"size"),ModifiedAt=JsonRead.Int(o,"modifiedAt"),ContentHash=JsonRead.OptStr(o,"contentHash"),Generation=JsonRead.Int(o,"generation"),Seq=JsonRead.Int(o,"seq"),
+        return new V3ItemRecord {ItemID=JsonRead.Str(o,"itemID"),ParentID=JsonRead.OptStr(o,"parentID"),RootID=JsonRead.Str(o,"rootID"),Name=JsonRead.Str(o,"name"),Kind=V3Protocol.EnumValue(JsonRead.Str(o,"kind"),V3Enums.Kinds),Size=JsonRead.Int(o,"size"),ModifiedAt=JsonRead.Int(o,"modifiedAt"),ContentHash=JsonRead.OptStr(o,"contentHash"),Generation=JsonRead.Int(o,"generation"),Seq=JsonRead.Int(o,"seq"),
             ChildCount = JsonRead.OptInt(o,"childCount") is long child ? checked((int)child) : null,
-            FolderVersion = JsonRead.OptStr(o,"folderVersion") is string fv ? V3FolderVersion.Parse(fv) : null}; return r;
+            FolderVersion = JsonRead.OptStr(o,"folderVersion") is string fv ? V3FolderVersion.Parse(fv) : null};
     }
 }
