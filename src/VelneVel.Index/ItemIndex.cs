@@ -518,23 +518,23 @@ public sealed partial class ItemIndex : IDisposable
         V3RequestRules.Check(request, Options.Limits);
         return Read((c, tx, s) =>
         {
-            var valid = new List<V3FolderVersionClaim>();
-            var invalidate = new List<string>();
+            var changed = new List<V3FolderVersionClaim>();
+            var missing = new List<string>();
             foreach (var claim in request.Folders)
             {
                 var row = RowByItemId(c, tx, claim.FolderID);
                 if (row is null || row.Kind == V3ItemKind.File)
                 {
-                    invalidate.Add(claim.FolderID);
+                    missing.Add(claim.FolderID);
                     continue;
                 }
 
                 var current = new V3FolderVersion(s.Epoch, row.VersionSeq);
                 if (claim.Version.IsChanged(current))
-                    valid.Add(new V3FolderVersionClaim(claim.FolderID, current));
+                    changed.Add(new V3FolderVersionClaim(claim.FolderID, current));
             }
 
-            return new V3RevalidateResponse(valid, invalidate, s.Anchor);
+            return new V3RevalidateResponse(changed, missing, s.Anchor);
         });
     }
 

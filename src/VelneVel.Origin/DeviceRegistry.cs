@@ -106,7 +106,7 @@ public sealed class DeviceRegistry
     {
         _state.WriteAtomic(FileName, JsonWriter.Write(new JObject()
             .Add("schemaVersion", 1L)
-            .Add("devices", new JArray(next.Select(d => (JNode)d.ToJson())))));
+            .Add("devices", new JArray(next.Select(d => d.ToJson())))));
         _devices = next;
     }
 }

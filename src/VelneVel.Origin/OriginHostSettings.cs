@@ -19,7 +19,7 @@ public sealed record OriginHostSettings
     public JObject ToJson() => new JObject()
         .Add("schemaVersion", 1L)
         .Add("folders", JArray.Strings(Folders))
-        .Add("port", (long)Port)
+        .Add("port", Port)
         .AddIf("displayName", DisplayName)
         .Add("publicEndpoints", JArray.Strings(PublicEndpoints))
         .Add("relayEnabled", RelayEnabled)

@@ -59,7 +59,7 @@ public sealed class OriginIdentity
             identityKey = P256.NewPrivateKey();
         }
         // 再起動を跨いで同じ文字列になるように丸めてから保存する
-        name = PairingInvitation.TruncateUtf8(name, 64);
+        name = PairingInvitation.TruncateUtf8(name, PairingInvitation.MaximumDisplayNameBytes);
         state.WriteAtomic(IdentityFile, JsonWriter.Write(new JObject()
             .Add("schemaVersion", 1L)
             .Add("deviceID", deviceID)

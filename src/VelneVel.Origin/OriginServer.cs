@@ -430,7 +430,7 @@ public sealed class OriginServer : IAsyncDisposable
             .Add("enabled", _upnp is not null)
             .Add("state", status.State.ToString().ToLowerInvariant())
             .AddIf("externalIP", status.ExternalAddress)
-            .AddIf("externalPort", (long?)status.ExternalPort)
+            .AddIf("externalPort", status.ExternalPort)
             .AddIf("publicEndpoint", status.PublicEndpoint)
             .AddIf("lastError", status.LastError);
     }
@@ -454,10 +454,10 @@ public sealed class OriginServer : IAsyncDisposable
             .Add("schemaVersion", 1L)
             .Add("status", "ok")
             .Add("itemCount", v3.ItemCount)
-            .Add("selectedRootCount", (long)_options.Roots.Count)
+            .Add("selectedRootCount", _options.Roots.Count)
             .Add("transport", new JObject()
                 .Add("httpEnabled", false)
-                .Add("httpsPort", (long)Port)
+                .Add("httpsPort", Port)
                 .Add("httpsRunning", true)
                 .Add("tlsCertificateSHA256", Identity.CertificateSha256Hex)
                 .Add("requiresEncryptedTransport", true)
@@ -518,9 +518,9 @@ public sealed class OriginServer : IAsyncDisposable
                 try { var o = JsonRead.Object(JsonRead.Parse(body)); parentID = JsonRead.Str(o, "parentID"); name = JsonRead.Str(o, "name"); }
                 catch (Exception e) when (e is System.Text.Json.JsonException or JsonShapeException) { return Response.Plain(400, "invalid json body\n"); }
                 if (parentID.Length == 0) return Response.Plain(404, "parent not found\n");
-                var (refreshPath, effect) = Writer.Move(itemID, parentID, name);
+                var (movedName, effect) = Writer.Move(itemID, parentID, name);
                 payload = new JObject().Add("status", "moved").Add("itemID", itemID).Add("parentID", parentID)
-                    .Add("name", refreshPath).Add("updatedAt", now).AddIf("authorizedDeviceID", actor)
+                    .Add("name", movedName).Add("updatedAt", now).AddIf("authorizedDeviceID", actor)
                     .AddIf("effect", effect?.ToJson());
             }
             else
@@ -563,13 +563,13 @@ public sealed class OriginServer : IAsyncDisposable
     /// unservable items answer 404.</summary>
     private Response Content(string itemID, Request request)
     {
-        (V3ItemRecord item, string path, string root) locked;
-        try { locked = Index.Locate(itemID); }
+        (V3ItemRecord item, string path, string root) located;
+        try { located = Index.Locate(itemID); }
         catch (V3Error) { return Response.Plain(404, "not found\n"); }
-        if (locked.item.Kind != V3ItemKind.File || !IsServable(locked.path, locked.root))
+        if (located.item.Kind != V3ItemKind.File || !IsServable(located.path, located.root))
             return Response.Plain(404, "not found\n");
 
-        var info = new FileInfo(locked.path);
+        var info = new FileInfo(located.path);
         long length = info.Length;
         var etag = $"\"weak-v1:{length}:{new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero).ToUnixTimeSeconds()}\"";
 
@@ -600,7 +600,7 @@ public sealed class OriginServer : IAsyncDisposable
         // Shared read: other writers may hold the file open.
         try
         {
-            using var stream = new FileStream(locked.path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            using var stream = new FileStream(located.path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             long offset = range?.from ?? 0;
             long count = (range?.to ?? length) - offset;
             stream.Seek(offset, SeekOrigin.Begin);

@@ -73,7 +73,7 @@ public sealed class OriginWriter {
 
     /// <summary>Validation order: parent kind, name syntax, index rules, real
     /// parent folder, then collision.</summary>
-    private (string path, string root, string via) CheckedTarget(string parentID, string name, V3ItemKind kind) {
+    private (string path, string root, string rootID) CheckedTarget(string parentID, string name, V3ItemKind kind) {
         var (parent, parentPath, parentRoot) = _index.Locate(parentID);
         if (parent.Kind == V3ItemKind.File) throw new V3Error(V3ErrorCode.NotAFolder, parentID);
         if (name.Length == 0) throw V3Error.NameInvalid(V3NameProblem.Empty);
@@ -221,8 +221,8 @@ public sealed class OriginWriter {
     private V3MutationEffect CommitReplace(string itemID, UploadSession session, string stage) {
         var (_, originPath, rootPath) = ReplaceTarget(itemID); // start already checked these shapes
         var stamp = Stamp(originPath); // null when the target is gone
-        var now = new DateTimeOffset(new FileInfo(originPath).LastWriteTimeUtc, TimeSpan.Zero);
-        var conflict = V3UploadRules.ReplaceConflict(session.BaseContentHash, stamp?.Size ?? -1, now,
+        var modifiedAt = new DateTimeOffset(new FileInfo(originPath).LastWriteTimeUtc, TimeSpan.Zero);
+        var conflict = V3UploadRules.ReplaceConflict(session.BaseContentHash, stamp?.Size ?? -1, modifiedAt,
             () => Sha256Hex(originPath));
         if (conflict is not null) throw new V3Error(V3ErrorCode.Conflict, itemID, conflict);
 
@@ -234,10 +234,10 @@ public sealed class OriginWriter {
             // mutation can slip between them.
             return _index.Mutate(mutation => {
                 if (!IsContained(originPath, rootPath)) throw V3Error.NotFound(itemID);
-                var expectedStamp = session.BaseContentHash;
-                if (expectedStamp is not null && Stamp(originPath) != stamp) {
+                var baseContentHash = session.BaseContentHash;
+                if (baseContentHash is not null && Stamp(originPath) != stamp) {
                     throw new V3Error(V3ErrorCode.Conflict, itemID,
-                        expectedStamp.StartsWith("weak-v1:", StringComparison.Ordinal)
+                        baseContentHash.StartsWith("weak-v1:", StringComparison.Ordinal)
                             ? "metadataChanged"
                             : "contentChanged");
                 }

@@ -5,7 +5,7 @@ using VelneVel.Index;
 
 namespace VelneVel.Origin;
 
-/// <summary>M V3 dispatcher: route, decode, write, domain errors.</summary>
+/// <summary>V3 dispatcher: route, decode, write, domain errors.</summary>
 public sealed class V3Dispatcher {
   ItemIndex itemIndex;
   OriginWriter originWriter;
@@ -64,7 +64,7 @@ public sealed class V3Dispatcher {
       }
       case V3Route.UploadChunk: {
         var r = V3Protocol.DecodeRequest(body, V3UploadChunkRequest.FromJson);
-        V3UploadRules.Check(r, 524288);
+        V3UploadRules.Check(r, OriginWriter.ChunkSize);
         return V3Response.Result(originWriter.ReceiveChunk(r, deviceID).ToJson());
       }
       default: {

@@ -100,7 +100,6 @@ public sealed class RelayBridge : IAsyncDisposable
             var started = DateTimeOffset.UtcNow;
             using var connection = CancellationTokenSource.CreateLinkedTokenSource(stop);
             lock (_lock) _connection = connection;
-            string bridgeToken;
             try
             {
                 var tunnelID = await _credentials.EnsureEnrollmentAsync(connection.Token);
@@ -120,9 +119,8 @@ public sealed class RelayBridge : IAsyncDisposable
                     }
                     else
                     {
-                        bridgeToken = token;
                         Set(RelayState.Connecting);
-                        await RunConnectionAsync(tunnelID, bridgeToken, connection.Token);
+                        await RunConnectionAsync(tunnelID, token, connection.Token);
                     }
                 }
             }
@@ -194,7 +192,7 @@ public sealed class RelayBridge : IAsyncDisposable
         // Binary frames over a message-oriented reader.
         public async Task RunAsync(CancellationToken cancellationToken)
         {
-            var buffer = new byte[1024 * 1024 + 64 * 1024 + 17];
+            var buffer = new byte[RelayFrame.MaxPayloadBytes + 64 * 1024 + RelayFrame.HeaderBytes];
             while (true)
             {
                 int offset = 0; ValueWebSocketReceiveResult result;
@@ -271,25 +269,25 @@ public sealed class RelayBridge : IAsyncDisposable
                     break;
                 case RelayFrameType.RequestBody:
                     {
-                        if (Stream(frame.StreamID) is not { } body) return;
-                        if (frame.Seq != body.NextRequestSeq)
+                        if (Stream(frame.StreamID) is not { } stream) return;
+                        if (frame.Seq != stream.NextRequestSeq)
                         {
-                            await FailAsync(body, "invalid_request", cancellationToken);
+                            await FailAsync(stream, "invalid_request", cancellationToken);
                             return;
                         }
-                        if (body.Body.Length + frame.Payload.Length > MaxRequestBodyBytes)
+                        if (stream.Body.Length + frame.Payload.Length > MaxRequestBodyBytes)
                         {
-                            await RejectAsync(body, 413, cancellationToken);
+                            await RejectAsync(stream, 413, cancellationToken);
                             return;
                         }
                         if (Interlocked.Read(ref _buffered) + frame.Payload.Length > MaxBufferedRequestBytes)
                         {
-                            await RejectAsync(body, 503, cancellationToken);
+                            await RejectAsync(stream, 503, cancellationToken);
                             return;
                         }
-                        body.NextRequestSeq++;
-                        body.Body.Write(frame.Payload);
-                        Interlocked.Add(ref body.Accounted, frame.Payload.Length);
+                        stream.NextRequestSeq++;
+                        stream.Body.Write(frame.Payload);
+                        Interlocked.Add(ref stream.Accounted, frame.Payload.Length);
                         Interlocked.Add(ref _buffered, frame.Payload.Length);
                         await SendAsync(RelayFrame.Window(frame.StreamID, (uint)frame.Payload.Length), cancellationToken);
                         break;
@@ -362,7 +360,6 @@ public sealed class RelayBridge : IAsyncDisposable
                 if (name == "content-length" && (!long.TryParse(entry.Value.AsString(), NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) || parsed is < 0 or > MaxRequestBodyBytes)) lengthOk = false;
             }
             long credit;
-            JObject window;
             if (lengthOk) try { length = value.GetValueOrDefault("contentLength")?.AsInteger(); } catch { length = null; }
             if (!lengthOk || !methodOk || (long.TryParse(headers.GetValueOrDefault("content-length"), NumberStyles.None, CultureInfo.InvariantCulture, out var declared) && declared != length) || length is < 0 || headers.ContainsKey("transfer-encoding") || headers.ContainsKey("expect"))
             { await SendErrorAsync(frame.StreamID, "invalid_request", cancellationToken); return; }
@@ -376,7 +373,6 @@ public sealed class RelayBridge : IAsyncDisposable
                 if (!_streams.TryAdd(frame.StreamID, stream))
                 { _ = SendErrorAsync(frame.StreamID, "remote_stream_exhausted", cancellationToken); return; }
             }
-            window = new JObject().Add("streamWindow", RelayLimits.InitialStreamCredit).Add("connectionWindow", RelayLimits.InitialStreamCredit);
             await SendAsync(RelayFrame.Window(frame.StreamID, (uint)credit), cancellationToken);
         }
 
@@ -404,7 +400,7 @@ public sealed class RelayBridge : IAsyncDisposable
                 {
                     long credit = Interlocked.Read(ref stream.Credit);
                     if (credit <= 0) { await stream.CreditSignal.WaitAsync(token); continue; }
-                    int count = (int)Math.Min(Math.Min(credit, 1024 * 1024), body.Length - offset);
+                    int count = (int)Math.Min(Math.Min(credit, RelayFrame.MaxPayloadBytes), body.Length - offset);
                     Interlocked.Add(ref stream.Credit, -count);
                     await SendAsync(new RelayFrame(RelayFrameType.ResponseBody, stream.ID, seq++,
                         body[offset..(offset + count)]), token);

@@ -108,14 +108,14 @@ public sealed class RelayWorkerClient : IDisposable
         try
         {
             var obj = JsonRead.Object(JsonRead.Parse(data));
-            var results = new RelayMintedToken(
+            var minted = new RelayMintedToken(
                 JsonRead.Str(obj, "token"), JsonRead.Str(obj, "scope"), JsonRead.Str(obj, "tunnelID"), JsonRead.Str(obj, "targetDeviceID"),
                 JsonRead.OptInt(obj, "issuedAt"), JsonRead.Int(obj, "expiresAt"));
-            if (results.Scope != scope || results.TunnelID != tunnelID || results.Token.Length == 0)
+            if (minted.Scope != scope || minted.TunnelID != tunnelID || minted.Token.Length == 0)
             {
                 throw new JsonShapeException("unexpected token");
             }
-            return results;
+            return minted;
         }
         catch (Exception ex) when (ex is JsonException or JsonShapeException)
         {
