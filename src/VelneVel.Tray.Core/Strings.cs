@@ -136,7 +136,7 @@ public static class Strings
     public static string StateStopped => Get("StateStopped");
     public static string StateNeedsAttention => Get("StateNeedsAttention");
 
-    public static string DetailRunning(object address) => Format("DetailRunning", address);
+    public static string DetailRunning(object count) => Format("DetailRunning", count);
     public static string DetailPreparing => Get("DetailPreparing");
     public static string DetailNoFolders => Get("DetailNoFolders");
     public static string DetailStopped => Get("DetailStopped");
@@ -177,7 +177,7 @@ public static class Strings
     public static string ActionConnectIPhone => Get("ActionConnectIPhone");
     public static string PairingTitle => Get("PairingTitle");
     public static string PairingInstructions => Get("PairingInstructions");
-    public static string PairingWaiting(object address) => Format("PairingWaiting", address);
+    public static string PairingWaiting(object time) => Format("PairingWaiting", time);
     public static string PairingConnected(object name) => Format("PairingConnected", name);
     public static string PairingExpired => Get("PairingExpired");
     public static string PairingNotRunning => Get("PairingNotRunning");
@@ -220,13 +220,13 @@ public static class Strings
     public static string WelcomeFoldersTitle => Get("WelcomeFoldersTitle");
     public static string WelcomeFoldersBody => Get("WelcomeFoldersBody");
     public static string WelcomeStartTitle => Get("WelcomeStartTitle");
-    public static string WelcomeStartBody(object os) => Format("WelcomeStartBody", os);
+    public static string WelcomeStartBody(object appName) => Format("WelcomeStartBody", appName);
     public static string WelcomeStartToggle => Get("WelcomeStartToggle");
     public static string WelcomeConnectTitle => Get("WelcomeConnectTitle");
     public static string WelcomeGetApp => Get("WelcomeGetApp");
     public static string WelcomeGetAppHint => Get("WelcomeGetAppHint");
     public static string WelcomeScanPair => Get("WelcomeScanPair");
-    public static string WelcomeScanPairHint(object address) => Format("WelcomeScanPairHint", address);
+    public static string WelcomeScanPairHint(object appName) => Format("WelcomeScanPairHint", appName);
     public static string WelcomeStep(object current, object total) => Format("WelcomeStep", current, total);
 
     public static string TrayTooltipSharing => Get("TrayTooltipSharing");

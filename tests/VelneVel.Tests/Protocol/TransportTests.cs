@@ -19,7 +19,7 @@ public sealed class TransportTests
             : Encoding.ASCII.GetString(copy).IndexOf("\"combinedSealedBox\":\"", StringComparison.Ordinal) + 25;
         // Skip the writer's escaped slashes ("\/"): only a letter or digit stays valid JSON when changed.
         while (encoding == EnvelopeEncoding.Json && !char.IsAsciiLetterOrDigit((char)copy[index])) index++;
-        copy[index] = (byte)(copy[index] == (byte)'A' ? 'B' : 'A');
+        copy[index] = (byte)(copy[index] == 'A' ? 'B' : 'A');
         return copy;
     }
 
